@@ -1,0 +1,5 @@
+namespace BraroFen.Models;
+
+public sealed record OptionalComponentCatalogPublicKey(
+    string KeyId,
+    byte[] SubjectPublicKeyInfo);

@@ -1,0 +1,8 @@
+namespace BraroFen.Models;
+
+public sealed class PersistedWindowSize
+{
+    public double Width { get; set; }
+
+    public double Height { get; set; }
+}

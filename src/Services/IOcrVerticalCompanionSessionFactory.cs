@@ -1,0 +1,6 @@
+namespace BraroFen.Services;
+
+internal interface IOcrVerticalCompanionSessionFactory
+{
+    Task<IOcrEngineSession> OpenVerticalCompanionAsync(string companionLanguageCode, CancellationToken cancellationToken = default);
+}

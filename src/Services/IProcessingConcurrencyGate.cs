@@ -1,0 +1,6 @@
+namespace BraroFen.Services;
+
+public interface IProcessingConcurrencyGate
+{
+    ValueTask<IDisposable?> EnterAsync(CancellationToken cancellationToken = default);
+}

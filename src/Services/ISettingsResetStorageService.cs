@@ -1,0 +1,6 @@
+namespace BraroFen.Services;
+
+public interface ISettingsResetStorageService
+{
+    SettingsResetStorageResult ClearApplicationStorage();
+}

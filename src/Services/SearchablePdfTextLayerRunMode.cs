@@ -1,0 +1,7 @@
+namespace BraroFen.Services;
+
+public enum SearchablePdfTextLayerRunMode
+{
+    PreserveLines,
+    CompactWords
+}

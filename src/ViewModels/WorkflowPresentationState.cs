@@ -1,0 +1,13 @@
+namespace BraroFen.ViewModels;
+
+public enum WorkflowPresentationState
+{
+    Idle,
+    Ready,
+    Running,
+    Success,
+    Warning,
+    Error,
+    Cancelled,
+    Partial
+}

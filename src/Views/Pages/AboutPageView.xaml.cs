@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace BraroFen.Views.Pages;
+
+public partial class AboutPageView : UserControl
+{
+    public AboutPageView()
+    {
+        InitializeComponent();
+    }
+}
