@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using BraroFen.Infrastructure;
 using BraroFen.Models;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;

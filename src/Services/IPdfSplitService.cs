@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Diagnostics.CodeAnalysis;
-using BraroFen.Infrastructure;
 using BraroFen.Models;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;

@@ -1,4 +1,3 @@
-using BraroFen.Infrastructure;
 using BraroFen.Models;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;

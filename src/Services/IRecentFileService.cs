@@ -1,4 +1,3 @@
-using BraroFen.Infrastructure;
 using BraroFen.Models;
 
 namespace BraroFen.Services;

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using BraroFen.Infrastructure;
 
 namespace BraroFen.Services;
 

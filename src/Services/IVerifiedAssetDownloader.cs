@@ -2,9 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Runtime.Versioning;
 using Microsoft.Win32.SafeHandles;
-using BraroFen.Infrastructure;
 using BraroFen.Models;
-using BraroFen.Resources;
 
 namespace BraroFen.Services;
 

@@ -7,7 +7,6 @@ using BraroFen.Models;
 using OpenCvSharp;
 using PdfPigDocument = UglyToad.PdfPig.PdfDocument;
 using PdfSharpReader = PdfSharp.Pdf.IO.PdfReader;
-using PdfSharpSizeType = PdfSharp.SizeType;
 using System.Drawing;
 using Size = OpenCvSharp.Size;
 using Point = OpenCvSharp.Point;

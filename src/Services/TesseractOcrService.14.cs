@@ -6,7 +6,6 @@ using System.Text.Json;
 using OpenCvSharp;
 using BraroFen.Models;
 using UglyToad.PdfPig;
-using UglyToad.PdfPig.Rendering;
 
 namespace BraroFen.Services;
 

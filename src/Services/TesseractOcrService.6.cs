@@ -1,4 +1,3 @@
-using BraroFen.Localization;
 using BraroFen.Models;
 using OpenCvSharp;
 using System.Buffers;

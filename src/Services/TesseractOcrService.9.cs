@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Text;
-using BraroFen.Interop;
 using BraroFen.Models;
 
 namespace BraroFen.Services;
