@@ -345,7 +345,7 @@ internal static class DocumentBoundaryDetector
         {
             throw new ArgumentException("The selected document corners do not form a safe page boundary.", nameof(corners));
         }
-        return new DocumentBoundaryDetection(candidate, 1);
+        return new DocumentBoundaryDetection(candidate, 1, UsedFullFrame: false);
     }
 
     public static Mat WarpPerspective(Mat source, DocumentBoundaryDetection detection)

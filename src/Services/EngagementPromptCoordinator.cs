@@ -77,7 +77,7 @@ public sealed class EngagementPromptCoordinator : IEngagementPromptCoordinator
 
             var request = CreateRequest(eligible.Value.Kind);
             var result = await dialogService.ShowEngagementPromptAsync(request, cancellationToken);
-            if (result != EngagementPromptResult.Primary)
+            if (result != EngagementPromptDecision.Primary)
             {
                 return;
             }

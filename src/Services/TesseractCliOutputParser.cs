@@ -73,11 +73,11 @@ internal static class TesseractCliOutputParser
             MeanConfidence = meanConfidence,
             ProfileId = options.ProfileId,
             EffectiveDpi = effectiveDpi,
-            DetectedScript = OcrTextMetadata.DetectScript(logicalText)
+            DetectedScript = OcrTextMetadata.DetectScript(logicalText),
+            DetectedLanguageCodes = string.IsNullOrEmpty(normalizedLanguageCode) ? [] : [normalizedLanguageCode],
+            ReadingDirection = OcrTextMetadata.DetectReadingDirection(logicalText),
+            QualityWarningKeys = meanConfidence < 0.5 ? ["ocr-quality-low-confidence"] : []
         };
-        result.DetectedLanguageCodes = string.IsNullOrEmpty(normalizedLanguageCode) ? [] : [normalizedLanguageCode];
-        result.ReadingDirection = OcrTextMetadata.DetectReadingDirection(logicalText);
-        result.QualityWarningKeys = meanConfidence < 0.5 ? ["ocr-quality-low-confidence"] : [];
         return result;
     }
 

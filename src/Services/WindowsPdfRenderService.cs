@@ -36,9 +36,9 @@ public sealed class WindowsPdfRenderService : IPdfRenderService
         {
             await using var session = await renderSessionFactory.OpenAsync(documentPath, token).ConfigureAwait(false);
             return new PdfRenderDocumentInfo(
-                documentPath: documentPath,
-                displayName: Path.GetFileName(documentPath),
-                pageCount: session.PageCount);
+                Path: documentPath,
+                DisplayName: Path.GetFileName(documentPath),
+                PageCount: session.PageCount);
         }
         catch (OperationCanceledException)
         {

@@ -9,5 +9,10 @@ public enum WorkflowPresentationState
     Warning,
     Error,
     Cancelled,
-    Partial
+    Partial,
+    Drag,
+    Safety,
+    Empty = Idle,
+    ActionRequired = Warning,
+    Failed = Error
 }

@@ -53,7 +53,7 @@ public sealed partial class SplitPreviewPageViewModel : BaseViewModel
 
         try
         {
-            PdfThumbnailResult result = await renderService
+            var result = await renderService
                 .RenderThumbnailAsync(documentPath, PageIndex, PdfRenderSize.Thumbnail, cancellationToken)
                 .ConfigureAwait(true);
             ThumbnailImage = PdfPreviewPageViewModel.CreateImageSource(result.ImageBytes);
