@@ -89,7 +89,7 @@ public partial class App : Application
         appLogger = logger;
         var startupSettings = new JsonSettingsService(logger);
         startupSettings.LoadAsync().GetAwaiter().GetResult();
-        var startupLocalization = new JsonLocalizationService(logger, languageCode: startupSettings.Current.UiLanguageCode);
+        var startupLocalization = new JsonLocalizationService(logger, initialLanguageCode: startupSettings.Current.UiLanguageCode);
         startupSettingsService = startupSettings;
         startupLocalizationService = startupLocalization;
         errorHandlingService = new ErrorHandlingService(startupLocalization, logger, new WpfDialogService(startupSettings));

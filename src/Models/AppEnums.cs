@@ -49,13 +49,16 @@ public enum OverwriteBehavior
 /// <summary>Application colour theme choice (persisted as a number in settings).</summary>
 public enum ThemeMode
 {
-    System = 0
+    System = 0,
+    Light,
+    Dark
 }
 
 /// <summary>What the app shows when it starts (persisted as a number in settings).</summary>
 public enum StartupBehavior
 {
-    OpenDashboard = 0
+    OpenDashboard = 0,
+    OpenLastPage
 }
 
 /// <summary>Severity of an in-app notification.</summary>

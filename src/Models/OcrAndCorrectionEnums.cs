@@ -69,7 +69,8 @@ namespace BraroFen.Models
     /// <summary>Output file format of document correction.</summary>
     public enum DocumentCorrectionOutputFormat
     {
-        Pdf = 0
+        Pdf = 0,
+        Png = 1
     }
 
     /// <summary>Install and readiness state of the document-correction engine package.</summary>

@@ -44,6 +44,12 @@ public sealed record OcrRecognizedLine(
     public OcrImagePoint? BaselineEnd { get; init; }
 
     public OcrReadingDirection ReadingDirection { get; init; } = OcrReadingDirection.Unknown;
+
+    /// <summary>Tesseract iterator level the line was read at (2 = text line); 0 when not reported.</summary>
+    public int TesseractLevel { get; init; }
+
+    /// <summary>The line's confidence: its mean word confidence (0..1), -1 when unknown.</summary>
+    public double Confidence => MeanConfidence;
 }
 
 public readonly record struct OcrImagePoint(double X, double Y);

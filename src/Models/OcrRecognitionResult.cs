@@ -40,4 +40,23 @@ public sealed record OcrRecognitionResult(
     public IReadOnlyList<string> QualityWarningKeys { get; init; } = Array.Empty<string>();
 
     internal bool RequiresHigherDetail { get; init; }
+
+    /// <summary>Median height of the recognized words (of the lines when there are no words); 0 without text.</summary>
+    public double MedianTextHeight
+    {
+        get
+        {
+            var heights = (Words.Count > 0 ? Words.Select(word => word.Height) : Lines.Select(line => line.Height))
+                .Where(height => height > 0)
+                .Order()
+                .ToArray();
+            if (heights.Length == 0)
+            {
+                return 0;
+            }
+
+            var middle = heights.Length / 2;
+            return heights.Length % 2 == 0 ? (heights[middle - 1] + heights[middle]) / 2d : heights[middle];
+        }
+    }
 }

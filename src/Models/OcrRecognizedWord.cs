@@ -31,4 +31,7 @@ public sealed record OcrRecognizedWord(string Text, int Left, int Top, int Width
     public OcrImagePoint? BaselineStart { get; init; }
 
     public OcrImagePoint? BaselineEnd { get; init; }
+
+    /// <summary>The recognized line this word was read in, when the engine reported it.</summary>
+    public OcrRecognizedLine? Line { get; init; }
 }

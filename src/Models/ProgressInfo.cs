@@ -6,4 +6,4 @@ public sealed record ProgressInfo(
     string Title,
     double PercentComplete,
     string Message,
-    bool IsIndeterminate);
+    bool IsIndeterminate = false);

@@ -46,13 +46,13 @@ public sealed class CompressionAnalysisService : ICompressionAnalysisService
         var maximum = Math.Max(minimum, (long)Math.Floor(info.Length * .95));
         var confidence = features.SupportedImageCount > 0 ? CompressionAnalysisConfidence.High :
             features.ImageCount > 0 ? CompressionAnalysisConfidence.Medium :
-            text.HasSelectableText ? CompressionAnalysisConfidence.Medium : CompressionAnalysisConfidence.Low;
+            text.HasText ? CompressionAnalysisConfidence.Medium : CompressionAnalysisConfidence.Low;
         return new CompressionAnalysisResult(
             request.SourcePath,
             info.Length,
             features.PageCount,
-            text.HasSelectableText,
-            text.HasUnembeddedFontRisk,
+            text.Analyzed,
+            text.HasText,
             features.HasDigitalSignature,
             features.HasStructureThatRequiresPreservation,
             features.ImageCount,

@@ -25,5 +25,7 @@ public enum FeatureBetaNoticeDecision
 /// <summary>The user's choice of scope when importing a folder.</summary>
 public enum FolderImportScopeDecision
 {
-    Cancel = 0
+    Cancel = 0,
+    CurrentFolder = 1,
+    IncludeSubfolders = 2
 }

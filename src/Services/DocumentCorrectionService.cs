@@ -223,12 +223,12 @@ public sealed class DocumentCorrectionService : IDocumentCorrectionService, IPro
         catch (OperationCanceledException)
         {
             stopwatch.Stop();
-            return DocumentCorrectionResult.UserCancelled(stopwatch.Elapsed, enginePackageService.Package.Version);
+            return DocumentCorrectionResult.UserCancelled(stopwatch.Elapsed, enginePackageService.Package?.Version ?? string.Empty);
         }
         catch (DocumentCorrectionValidationException exception)
         {
             stopwatch.Stop();
-            return DocumentCorrectionResult.ValidationFailure(exception.MessageKey, stopwatch.Elapsed, enginePackageService.Package.Version);
+            return DocumentCorrectionResult.ValidationFailure(exception.MessageKey, stopwatch.Elapsed, enginePackageService.Package?.Version ?? string.Empty);
         }
         catch (Exception exception)
         {
@@ -241,10 +241,10 @@ public sealed class DocumentCorrectionService : IDocumentCorrectionService, IPro
                 {
                     ["InputCount"] = request.InputPaths.Count.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     ["OutputFormat"] = request.OutputFormat.ToString(),
-                    ["EngineVersion"] = enginePackageService.Package.Version,
+                    ["EngineVersion"] = enginePackageService.Package?.Version ?? string.Empty,
                     ["ExceptionType"] = exception.GetType().FullName ?? exception.GetType().Name
                 }).ConfigureAwait(false);
-            return DocumentCorrectionResult.UnexpectedError(log, stopwatch.Elapsed, enginePackageService.Package.Version);
+            return DocumentCorrectionResult.UnexpectedError(log, stopwatch.Elapsed, enginePackageService.Package?.Version ?? string.Empty);
         }
     }
 
@@ -736,11 +736,11 @@ public sealed class DocumentCorrectionService : IDocumentCorrectionService, IPro
 
         using (geometryCorrected)
         {
-            using var orientedImage = normalizePortrait ? Rotate(geometryCorrected, RotateFlags.Rotate90CounterClockwise) : geometryCorrected.Clone();
+            using var orientedImage = normalizePortrait ? Rotate(geometryCorrected, RotateFlags.Rotate90Counterclockwise) : geometryCorrected.Clone();
             using var appearanceResult = DocumentAppearanceProcessor.Process(orientedImage, appearance);
             if (wasGeometryCorrected)
             {
-                using var originalOriented = normalizePortrait ? Rotate(portrait, RotateFlags.Rotate90CounterClockwise) : portrait.Clone();
+                using var originalOriented = normalizePortrait ? Rotate(portrait, RotateFlags.Rotate90Counterclockwise) : portrait.Clone();
                 using var originalAppearance = DocumentAppearanceProcessor.Process(originalOriented, appearanceResult.Appearance);
                 var originalFinal = DocumentGeometryQualityEvaluator.Analyze(originalAppearance.Image, cancellationToken);
                 var acceptedFinal = DocumentGeometryQualityEvaluator.Analyze(appearanceResult.Image, cancellationToken);
@@ -910,7 +910,7 @@ public sealed class DocumentCorrectionService : IDocumentCorrectionService, IPro
         {
             frames = DocumentImageDecoder.DecodeFrames(sourcePath, cancellationToken);
         }
-        catch (Exception exception) when (exception is InvalidDataException or NotSupportedException or FileFormatException)
+        catch (Exception exception) when (exception is InvalidDataException or NotSupportedException or FormatException)
         {
             throw new DocumentCorrectionValidationException("DocumentCorrection.Validation.DecodeFailed", exception);
         }
@@ -1062,7 +1062,7 @@ public sealed class DocumentCorrectionService : IDocumentCorrectionService, IPro
         {
             return DocumentImageDecoder.DecodeFrames(sourcePath, cancellationToken);
         }
-        catch (Exception exception) when (exception is InvalidDataException or NotSupportedException or FileFormatException)
+        catch (Exception exception) when (exception is InvalidDataException or NotSupportedException or FormatException)
         {
             throw new DocumentCorrectionValidationException("DocumentCorrection.Validation.DecodeFailed", exception);
         }
@@ -1264,7 +1264,7 @@ public sealed class DocumentCorrectionService : IDocumentCorrectionService, IPro
         {
             1 => Rotate(source, RotateFlags.Rotate90Clockwise),
             2 => Rotate(source, RotateFlags.Rotate180),
-            3 => Rotate(source, RotateFlags.Rotate90CounterClockwise),
+            3 => Rotate(source, RotateFlags.Rotate90Counterclockwise),
             _ => source.Clone()
         };
 

@@ -18,6 +18,22 @@ internal static class DocumentImageDecoder
 
     public static bool IsSupportedImagePath(string path) => SupportedExtensions.Contains(Path.GetExtension(path));
 
+    /// <summary>
+    /// Decodes every frame of a document image as BGR. TIFF (which may hold several pages) and
+    /// HEIC/HEIF go through the Windows imaging codecs; the single-frame formats go through
+    /// OpenCV, which applies the EXIF orientation as well.
+    /// </summary>
+    public static IReadOnlyList<Mat> DecodeFrames(string path, CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(path);
+        if (!IsSupportedImagePath(path))
+            throw new NotSupportedException("The document image format is not supported.");
+
+        return Path.GetExtension(path).ToLowerInvariant() is ".tif" or ".tiff" or ".heic" or ".heif"
+            ? DecodeWindowsCodecFrames(path, cancellationToken)
+            : DecodeOpenCvSingleFrame(path, cancellationToken);
+    }
+
     private static IReadOnlyList<Mat> DecodeWindowsCodecFrames(string path, CancellationToken cancellationToken)
     {
         using var stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -52,7 +68,7 @@ internal static class DocumentImageDecoder
         if (image.Empty())
         {
             image.Dispose();
-            throw new InvalidDataException("The WebP document image could not be decoded.");
+            throw new InvalidDataException("The document image could not be decoded.");
         }
 
         if ((long)image.Width * image.Height > MaximumPixelCount)

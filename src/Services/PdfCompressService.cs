@@ -225,7 +225,7 @@ public sealed class PdfCompressService : IPdfCompressService
             var analysis = analyses[fileIndex];
             var originalSize = Math.Max(1L, file.FileSize);
             var effectiveTargetSizeBytes = request.Mode != PdfCompressionMode.TargetSize
-                ? null
+                ? (long?)null
                 : fileIndex == files.Count - 1
                     ? Math.Max(1L, remainingTargetBytes)
                     : Math.Max(1L, (long)Math.Floor(remainingTargetBytes * originalSize / (double)Math.Max(1L, remainingOriginalBytes)));

@@ -188,7 +188,7 @@ public sealed class PdfMergeService : IPdfMergeService
             foreach (var file in files)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                using var sourceDocument = PdfReader.Open(file.Path, PdfDocumentOpenMode.ReadOnly);
+                using var sourceDocument = PdfReader.Open(file.Path, PdfDocumentOpenMode.Import);
                 for (var pageIndex = 0; pageIndex < sourceDocument.PageCount; pageIndex++)
                 {
                     cancellationToken.ThrowIfCancellationRequested();

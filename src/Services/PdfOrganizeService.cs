@@ -86,7 +86,7 @@ public sealed class PdfOrganizeService : IPdfOrganizeService
             var outputPlan = outputPlanningService.CreatePlan(
                 request.OutputFolder,
                 request.OutputFileName,
-                selectedInputPaths: [sourceFile.Path],
+                originalPaths: [sourceFile.Path],
                 request.CollisionBehavior);
             if (Path.GetFullPath(outputPlan.FinalPath).Equals(Path.GetFullPath(sourceFile.Path), StringComparison.OrdinalIgnoreCase))
             {

@@ -102,6 +102,36 @@ public sealed partial class SystemAccessibilitySettingsService : IDisposable
         }
     }
 
+    /// <summary>
+    /// Scales the application's typography resources by the text-scale factor and publishes the
+    /// animations flag. The scaled values live in one merged dictionary added last, so they win
+    /// over the base values, which are read once before it exists.
+    /// </summary>
+    private void ApplyAccessibilityResources()
+    {
+        ResourceDictionary? resources = Application.Current?.Resources;
+        if (resources is null)
+        {
+            return;
+        }
+
+        if (scaledDictionary is null)
+        {
+            baseTypographyValues = TypographyResourceKeys
+                .Where(key => resources[key] is double)
+                .ToDictionary(key => key, key => (double)resources[key]);
+            scaledDictionary = new ResourceDictionary();
+            resources.MergedDictionaries.Add(scaledDictionary);
+        }
+
+        foreach ((string key, double value) in baseTypographyValues)
+        {
+            scaledDictionary[key] = value * Current.TextScaleFactor;
+        }
+
+        scaledDictionary[AnimationsEnabledResourceKey] = Current.AnimationsEnabled;
+    }
+
     public void Dispose()
     {
         // Repeated calls are ignored, so unsubscribing runs only once.

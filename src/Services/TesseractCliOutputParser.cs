@@ -62,6 +62,8 @@ internal static class TesseractCliOutputParser
             .ToArray();
         recognizedWords = AttachSuperscripts(recognizedWords, lineMetrics);
         var recognizedLines = CreateLines(lines, text, lineMetrics, normalizedLanguageCode);
+        var linesByKey = recognizedLines.ToDictionary(line => new TesseractLineKey(line.PageNumber, line.BlockNumber, line.ParagraphNumber, line.LineNumber));
+        recognizedWords = recognizedWords.Select(word => word with { Line = linesByKey.GetValueOrDefault(new TesseractLineKey(word.PageNumber, word.BlockNumber, word.ParagraphNumber, word.LineNumber)) }).ToArray();
         var logicalText = recognizedLines.Count > 0 ? OcrLogicalTextComposer.Compose(recognizedLines) : text;
         var confidenceValues = words.Where(row => row.Confidence >= 0).Select(row => Math.Clamp(row.Confidence / 100.0, 0, 1)).ToArray();
         var meanConfidence = confidenceValues.Length == 0 ? 0 : confidenceValues.Average();

@@ -127,3 +127,51 @@ internal static class TesseractOsdOutputParser
             : value.Trim();
     }
 }
+
+/// <summary>
+/// Detects a page's script and orientation with Tesseract's orientation-and-script mode (psm 0)
+/// over the runtime's osd data.
+/// </summary>
+internal sealed class TesseractCliScriptDetector
+{
+    private readonly Func<CancellationToken, Task<TesseractCliRuntimeResolution>> resolveRuntime;
+    private readonly ITesseractCliProcessRunner processRunner;
+
+    public TesseractCliScriptDetector(
+        Func<CancellationToken, Task<TesseractCliRuntimeResolution>> resolveRuntime,
+        ITesseractCliProcessRunner processRunner)
+    {
+        this.resolveRuntime = resolveRuntime;
+        this.processRunner = processRunner;
+    }
+
+    /// <summary>Returns the detection, or null when the runtime has no osd data or Tesseract finds too little text.</summary>
+    public async Task<OcrScriptDetection?> DetectAsync(string imagePath, CancellationToken cancellationToken)
+    {
+        var runtime = await this.resolveRuntime(cancellationToken).ConfigureAwait(false);
+        if (runtime.OrientationDataPath is null)
+        {
+            return null;
+        }
+
+        var startInfo = new System.Diagnostics.ProcessStartInfo(runtime.ExecutablePath)
+        {
+            ArgumentList =
+            {
+                imagePath,
+                "stdout",
+                "--tessdata-dir",
+                Path.GetDirectoryName(runtime.OrientationDataPath)!,
+                "-l",
+                Path.GetFileNameWithoutExtension(runtime.OrientationDataPath),
+                "--psm",
+                "0"
+            }
+        };
+        startInfo.Environment["OMP_THREAD_LIMIT"] = "1";
+        var result = await this.processRunner.RunAsync(startInfo, cancellationToken).ConfigureAwait(false);
+        return result.ExitCode == 0
+            ? TesseractOsdOutputParser.Parse(result.StandardOutput, result.StandardError)
+            : null;
+    }
+}

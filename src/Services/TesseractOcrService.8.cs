@@ -26,8 +26,8 @@ public sealed partial class TesseractOcrService : IOcrService
             return false;
         }
 
-        var medianHeight = Percentile(lines.Select(static line => line.Height).Order().ToArray(), 0.5);
-        var medianLowerHeight = Percentile(lower.Select(static line => line.Height).Order().ToArray(), 0.5);
+        var medianHeight = Percentile(lines.Select(static line => (double)line.Height).Order().ToArray(), 0.5);
+        var medianLowerHeight = Percentile(lower.Select(static line => (double)line.Height).Order().ToArray(), 0.5);
         var nearestAbove = lines.LastOrDefault(line => line.Top + line.Height <= lower[0].Top);
         var verticalGap = nearestAbove is null ? 0 : lower[0].Top - (nearestAbove.Top + nearestAbove.Height);
         if (medianLowerHeight > medianHeight * 0.94 && verticalGap < medianHeight * 1.8)

@@ -167,7 +167,7 @@ public sealed partial class CompressPageViewModel : ToolPageViewModel, IImported
         this.compressionAnalysisService = compressionAnalysisService ?? new CompressionAnalysisService();
         // The default compress service is handed the same analysis service instance this page uses
         // for its target-size estimates.
-        this.compressService = compressService ?? new PdfCompressService(compressionAnalysisService: this.compressionAnalysisService);
+        this.compressService = compressService ?? new PdfCompressService(analysisService: this.compressionAnalysisService);
         this.batchQueueService = batchQueueService ?? new BatchQueueService();
         this.settingsService = settingsService;
         Files = new ObservableCollection<ImportedFileViewModel>();

@@ -520,7 +520,7 @@ public sealed partial class DashboardPageViewModel : ToolPageViewModel, IImporte
     {
         return key switch
         {
-            "document-correction" => new DashboardQuickActionViewModel("document-correction", "D", "Dashboard.QuickAction.DocumentCorrection.Title", "Dashboard.QuickAction.DocumentCorrection.Description", localizationService, isBeginnerPrimary, navigationKey: "Navigation.DocumentCorrection", heroDescriptionKey: "Page.DocumentCorrection.Description", isHeroCapable: true),
+            "document-correction" => new DashboardQuickActionViewModel("document-correction", "D", "Dashboard.QuickAction.DocumentCorrection.Title", "Dashboard.QuickAction.DocumentCorrection.Description", localizationService, isBeginnerPrimary, fallbackTitleKey: "Navigation.DocumentCorrection", fallbackDescriptionKey: "Page.DocumentCorrection.Description", isBeta: true),
             "split" => new DashboardQuickActionViewModel("split", "S", "Dashboard.QuickAction.Split.Title", "Dashboard.QuickAction.Split.Description", localizationService, isBeginnerPrimary, 1),
             "compress" => new DashboardQuickActionViewModel("compress", "C", "Dashboard.QuickAction.Compress.Title", "Dashboard.QuickAction.Compress.Description", localizationService, isBeginnerPrimary),
             "convert" => new DashboardQuickActionViewModel("convert", "V", "Dashboard.QuickAction.Convert.Title", "Dashboard.QuickAction.Convert.Description", localizationService, isBeginnerPrimary, 1),

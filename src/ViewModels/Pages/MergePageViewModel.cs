@@ -660,8 +660,8 @@ public sealed partial class MergePageViewModel : ToolPageViewModel, IImportedPat
                     ResultSummary,
                     result.OutputPath is null ? [] : [result.OutputPath],
                     $"{FormatFileSize(result.OriginalTotalSize)} → {FormatFileSize(result.OutputSize)}",
-                    next: MergeCommand,
-                    start: ClearListCommand);
+                    primaryCommand: MergeCommand,
+                    secondaryCommand: ClearListCommand);
                 batchQueueService.Complete(
                     queueItemId,
                     mergeStatus,
@@ -671,7 +671,7 @@ public sealed partial class MergePageViewModel : ToolPageViewModel, IImportedPat
             case OperationResultStatus.UserCancelled:
                 MergeStatus = localizationService.GetString("Merge.Status.Cancelled");
                 ResultSummary = localizationService.GetString("Validation.OperationCancelled");
-                ShowWorkflowResult(WorkflowPresentationState.Cancelled, ResultSummary, start: MergeCommand, edit: ClearListCommand);
+                ShowWorkflowResult(WorkflowPresentationState.Cancelled, ResultSummary, primaryCommand: MergeCommand, secondaryCommand: ClearListCommand);
                 batchQueueService.Cancel(queueItemId);
                 break;
 
@@ -680,7 +680,7 @@ public sealed partial class MergePageViewModel : ToolPageViewModel, IImportedPat
                 // A validation key from the service is looked up as a localization key. Without
                 // one, the generic failure text is used.
                 ResultSummary = localizationService.GetString(result.ValidationMessageKey ?? "Validation.OperationFailedNoOriginalsChanged");
-                ShowWorkflowResult(WorkflowPresentationState.Error, ResultSummary, start: MergeCommand, edit: ClearListCommand);
+                ShowWorkflowResult(WorkflowPresentationState.Error, ResultSummary, primaryCommand: MergeCommand, secondaryCommand: ClearListCommand);
                 batchQueueService.Fail(queueItemId, ResultSummary);
                 break;
 
@@ -688,7 +688,7 @@ public sealed partial class MergePageViewModel : ToolPageViewModel, IImportedPat
             default:
                 MergeStatus = localizationService.GetString("Merge.Status.Failed");
                 ResultSummary = localizationService.GetString("Validation.OperationFailedNoOriginalsChanged");
-                ShowWorkflowResult(WorkflowPresentationState.Error, ResultSummary, start: MergeCommand, edit: ClearListCommand);
+                ShowWorkflowResult(WorkflowPresentationState.Error, ResultSummary, primaryCommand: MergeCommand, secondaryCommand: ClearListCommand);
                 batchQueueService.Fail(queueItemId, ResultSummary);
                 break;
         }

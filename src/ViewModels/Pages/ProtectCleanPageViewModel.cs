@@ -560,7 +560,7 @@ public sealed partial class ProtectCleanPageViewModel : ToolPageViewModel, IImpo
         var queueItem = batchQueueService.Enqueue(
             localizationService.GetString("ProtectClean.Queue.Title"),
             OutputFolder,
-            totalItems: 1);
+            fileCount: 1);
         batchQueueService.Start(queueItem.Id);
         applyCancellation = new CancellationTokenSource();
         // The lambda uses a null-conditional call because the field is set back to null in the
@@ -766,14 +766,14 @@ public sealed partial class ProtectCleanPageViewModel : ToolPageViewModel, IImpo
                     ResultSummary,
                     result.OutputPath is null ? [] : [result.OutputPath],
                     $"{FormatBytes(result.OriginalSize)} → {FormatBytes(result.OutputSize)}",
-                    retryCommand: ApplyCommand,
-                    newTaskCommand: ResetWorkflowCommand);
+                    primaryCommand: ApplyCommand,
+                    secondaryCommand: ResetWorkflowCommand);
                 batchQueueService.Complete(queueItemId, ResultSummary, result.OutputPath is null ? [] : [result.OutputPath]);
                 break;
             case OperationResultStatus.UserCancelled:
                 StatusText = localizationService.GetString("Convert.Status.Cancelled");
                 ResultSummary = localizationService.GetString("Validation.OperationCancelled");
-                ShowWorkflowResult(WorkflowPresentationState.Cancelled, ResultSummary, retryCommand: ApplyCommand, newTaskCommand: ResetWorkflowCommand);
+                ShowWorkflowResult(WorkflowPresentationState.Cancelled, ResultSummary, primaryCommand: ApplyCommand, secondaryCommand: ResetWorkflowCommand);
                 batchQueueService.Cancel(queueItemId);
                 break;
             case OperationResultStatus.ValidationFailure:
@@ -781,13 +781,13 @@ public sealed partial class ProtectCleanPageViewModel : ToolPageViewModel, IImpo
                 // Uses the service's message key when it has one, otherwise the generic failure
                 // text.
                 ResultSummary = localizationService.GetString(result.ValidationMessageKey ?? "Validation.OperationFailedNoOriginalsChanged");
-                ShowWorkflowResult(WorkflowPresentationState.Error, ResultSummary, retryCommand: ApplyCommand, newTaskCommand: ResetWorkflowCommand);
+                ShowWorkflowResult(WorkflowPresentationState.Error, ResultSummary, primaryCommand: ApplyCommand, secondaryCommand: ResetWorkflowCommand);
                 batchQueueService.Fail(queueItemId, ResultSummary);
                 break;
             default:
                 StatusText = localizationService.GetString("Convert.Status.Failed");
                 ResultSummary = localizationService.GetString("Validation.OperationFailedNoOriginalsChanged");
-                ShowWorkflowResult(WorkflowPresentationState.Error, ResultSummary, retryCommand: ApplyCommand, newTaskCommand: ResetWorkflowCommand);
+                ShowWorkflowResult(WorkflowPresentationState.Error, ResultSummary, primaryCommand: ApplyCommand, secondaryCommand: ResetWorkflowCommand);
                 batchQueueService.Fail(queueItemId, ResultSummary);
                 break;
         }

@@ -1449,10 +1449,10 @@ public sealed partial class SignWatermarkPageViewModel : ToolPageViewModel, IImp
                 ShowWorkflowResult(
                     result.HasLikelyDigitalSignature ? WorkflowPresentationState.Warning : WorkflowPresentationState.Success,
                     ResultSummary,
-                    outputPath: result.OutputPath is null ? [] : [result.OutputPath],
+                    outputPaths: result.OutputPath is null ? [] : [result.OutputPath],
                     sizeSummary: FormatBytes(result.OriginalSize) + " → " + FormatBytes(result.OutputSize),
-                    retryCommand: ApplyCommand,
-                    dashboardCommand: ResetWorkflowCommand);
+                    primaryCommand: ApplyCommand,
+                    secondaryCommand: ResetWorkflowCommand);
                 batchQueueService.Complete(
                     queueItemId,
                     ResultSummary,
@@ -1464,8 +1464,8 @@ public sealed partial class SignWatermarkPageViewModel : ToolPageViewModel, IImp
                 ShowWorkflowResult(
                     WorkflowPresentationState.Cancelled,
                     ResultSummary,
-                    retryCommand: ApplyCommand,
-                    dashboardCommand: ResetWorkflowCommand);
+                    primaryCommand: ApplyCommand,
+                    secondaryCommand: ResetWorkflowCommand);
                 batchQueueService.Cancel(queueItemId);
                 break;
             case OperationResultStatus.ValidationFailure:
@@ -1475,8 +1475,8 @@ public sealed partial class SignWatermarkPageViewModel : ToolPageViewModel, IImp
                 ShowWorkflowResult(
                     WorkflowPresentationState.Error,
                     ResultSummary,
-                    retryCommand: ApplyCommand,
-                    dashboardCommand: ResetWorkflowCommand);
+                    primaryCommand: ApplyCommand,
+                    secondaryCommand: ResetWorkflowCommand);
                 batchQueueService.Fail(queueItemId, ResultSummary);
                 break;
             default:
@@ -1485,8 +1485,8 @@ public sealed partial class SignWatermarkPageViewModel : ToolPageViewModel, IImp
                 ShowWorkflowResult(
                     WorkflowPresentationState.Error,
                     ResultSummary,
-                    retryCommand: ApplyCommand,
-                    dashboardCommand: ResetWorkflowCommand);
+                    primaryCommand: ApplyCommand,
+                    secondaryCommand: ResetWorkflowCommand);
                 batchQueueService.Fail(queueItemId, ResultSummary);
                 break;
         }

@@ -160,7 +160,7 @@ public partial class SmartRecipesPageViewModel : ToolPageViewModel, IImportedPat
             "Navigation.SmartRecipes",
             "Page.SmartRecipes.Description",
             "Page.SmartRecipes.Empty.Title",
-            "Page.SmartRecipes.Empty.Description")
+            "Page.SmartRecipes.Empty.Description", [])
     {
         this.localizationService = localizationService;
         this.fileImportService = fileImportService ?? new FileImportService();
@@ -950,7 +950,7 @@ public partial class SmartRecipesPageViewModel : ToolPageViewModel, IImportedPat
                 ShowWorkflowResult(
                     WorkflowPresentationState.Warning,
                     ResultSummary,
-                    nextCommand: RunRecipeCommand,
+                    primaryCommand: RunRecipeCommand,
                     secondaryCommand: ResetWorkflowCommand);
             }
             else if (pendingRunIsPartial)
@@ -959,7 +959,7 @@ public partial class SmartRecipesPageViewModel : ToolPageViewModel, IImportedPat
                     WorkflowPresentationState.Partial,
                     ResultSummary,
                     createdPaths,
-                    nextCommand: RunRecipeCommand,
+                    primaryCommand: RunRecipeCommand,
                     secondaryCommand: ResetWorkflowCommand);
             }
             else
@@ -967,7 +967,7 @@ public partial class SmartRecipesPageViewModel : ToolPageViewModel, IImportedPat
                 ShowSuccessfulWorkflowResult(
                     ResultSummary,
                     createdPaths,
-                    nextCommand: RunRecipeCommand,
+                    primaryCommand: RunRecipeCommand,
                     secondaryCommand: ResetWorkflowCommand);
             }
             WorkflowStatus = localizationService.GetString("SmartRecipes.Status.Completed");
@@ -984,7 +984,7 @@ public partial class SmartRecipesPageViewModel : ToolPageViewModel, IImportedPat
             ShowWorkflowResult(
                 WorkflowPresentationState.Cancelled,
                 ResultSummary,
-                nextCommand: RunRecipeCommand,
+                primaryCommand: RunRecipeCommand,
                 secondaryCommand: ResetWorkflowCommand);
             WorkflowStatus = localizationService.GetString("SmartRecipes.Status.Cancelled");
         }
@@ -1000,7 +1000,7 @@ public partial class SmartRecipesPageViewModel : ToolPageViewModel, IImportedPat
             ShowWorkflowResult(
                 WorkflowPresentationState.Error,
                 ResultSummary,
-                nextCommand: RunRecipeCommand,
+                primaryCommand: RunRecipeCommand,
                 secondaryCommand: ResetWorkflowCommand);
             WorkflowStatus = localizationService.GetString("Convert.Status.Failed");
         }
@@ -1016,7 +1016,7 @@ public partial class SmartRecipesPageViewModel : ToolPageViewModel, IImportedPat
             ShowWorkflowResult(
                 WorkflowPresentationState.Error,
                 ResultSummary,
-                nextCommand: RunRecipeCommand,
+                primaryCommand: RunRecipeCommand,
                 secondaryCommand: ResetWorkflowCommand);
             WorkflowStatus = localizationService.GetString("Convert.Status.Failed");
             try

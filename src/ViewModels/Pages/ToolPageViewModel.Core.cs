@@ -303,16 +303,16 @@ public abstract class ToolPageViewModel : BaseViewModel
         IEnumerable<string?> outputPaths,
         string? sizeSummary = null,
         WorkflowResultPresentation? presentation = null,
-        ICommand? runAgainCommand = null,
-        ICommand? resetCommand = null) =>
+        ICommand? primaryCommand = null,
+        ICommand? secondaryCommand = null) =>
         ShowWorkflowResult(
             WorkflowPresentationState.Success,
             summary,
             outputPaths,
             sizeSummary,
             presentation,
-            runAgainCommand,
-            resetCommand);
+            primaryCommand,
+            secondaryCommand);
 
     protected void ShowWorkflowResult(
         WorkflowPresentationState state,
@@ -320,8 +320,8 @@ public abstract class ToolPageViewModel : BaseViewModel
         IEnumerable<string?>? outputPaths = null,
         string? sizeSummary = null,
         WorkflowResultPresentation? presentation = null,
-        ICommand? runAgainCommand = null,
-        ICommand? resetCommand = null)
+        ICommand? primaryCommand = null,
+        ICommand? secondaryCommand = null)
     {
         var target = presentation ?? WorkflowResult;
         var paths = (outputPaths ?? [])
@@ -370,8 +370,8 @@ public abstract class ToolPageViewModel : BaseViewModel
                 }
             })
             : null;
-        target.RunAgainCommand = runAgainCommand;
-        target.ResetCommand = resetCommand;
+        target.RunAgainCommand = primaryCommand;
+        target.ResetCommand = secondaryCommand;
         OnWorkflowResultPresentationChanged(target);
     }
 
