@@ -132,7 +132,7 @@ public sealed partial class TesseractOcrService : IOcrService
                 StringComparer.OrdinalIgnoreCase);
             var selection = SelectAutomaticFamilies(
                 hnw.GroupBy(GetLanguageFamily, StringComparer.Ordinal).ToArray(),
-                detection);
+                detection!);
             var probeCandidate = SelectAutomaticLanguageProbeCandidate(preparedPage, primaryCandidate, detection);
             var probes = new List<AutomaticLanguageProbe>(selection.Families.Count);
             for (var batchStart = 0; batchStart < selection.Families.Count; batchStart += MaxAutomaticLanguageWorkers)

@@ -176,14 +176,21 @@ public sealed partial class TesseractOcrService : IOcrService
             && AreNeighbouringLinesAtSameScale(line, candidate));
     }
 
-    /// <summary>A word's text as it reads inside its line, without white space.</summary>
+    /// <summary>
+    /// A word's text without white space, in the order it stands in its line: a word whose
+    /// characters the line holds only reversed (a visual-order right-to-left reading) is turned round.
+    /// </summary>
     private static string ReadingText(string lineText, string wordText)
     {
         var compact = CompactOcrText(wordText);
-        return OcrTextMetadata.DetectReadingDirection(lineText) == OcrReadingDirection.RightToLeft
-               && !CompactOcrText(lineText).Contains(compact, StringComparison.Ordinal)
-            ? new string(compact.Reverse().ToArray())
-            : compact;
+        var line = CompactOcrText(lineText);
+        if (line.Contains(compact, StringComparison.Ordinal))
+        {
+            return compact;
+        }
+
+        var reversed = string.Concat(compact.EnumerateRunes().Reverse());
+        return line.Contains(reversed, StringComparison.Ordinal) ? reversed : compact;
     }
 
     /// <summary>Intersection of two boxes over the smaller box's area.</summary>

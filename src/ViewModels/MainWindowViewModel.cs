@@ -52,14 +52,23 @@ public sealed partial class MainWindowViewModel : BaseViewModel
         var fileShare = new WindowsFileShareService();
         engagementPrompts = new EngagementPromptCoordinator(Settings, Localization, dialogs);
         var compressionAnalysis = new CompressionAnalysisService();
+        var ocrLanguagePacks = new OcrLanguagePackService(logger: Logger);
+        var correctionEngine = new DocumentCorrectionEnginePackageService(new UvDocOnnxPackageValidator(), Logger);
+        var correctionService = new DocumentCorrectionService(correctionEngine, pdfRenderSessionFactory: renderSessionFactory, logger: Logger, concurrencyGate: concurrencyGate);
+        var previewNotices = new FeaturePreviewNoticeCoordinator(Localization, dialogs);
         var compressService = new PdfCompressService(validation, outputPlanning, Logger, renderService: renderService, concurrencyGate: concurrencyGate, analysisService: compressionAnalysis);
 
         Navigation.Register("dashboard", "Navigation.Dashboard", "\uE80F", () => new DashboardPageViewModel(launchRequest, Localization, renderService, fileImport, recentFiles, dialogs, batchQueue, Navigation, Settings, renderSessionFactory));
+        Navigation.Register("merge", "Navigation.Merge", "\uE8F1", () => new MergePageViewModel(Localization, fileImport, dialogs, new PdfMergeService(validation, outputPlanning, Logger, concurrencyGate), outputPlanning, batchQueue, Settings));
+        Navigation.Register("organize", "Navigation.Organize", "\uE8A9", () => new OrganizePageViewModel(Localization, dialogs, validation, renderService, new PdfOrganizeService(validation, outputPlanning, Logger, concurrencyGate), outputPlanning, batchQueue, Settings));
         Navigation.Register("sign-watermark", "Navigation.SignWatermark", "\uEE56", () => new SignWatermarkPageViewModel(Localization, dialogs, validation, renderService, new PdfVisualMarkService(validation, outputPlanning, Logger, concurrencyGate), batchQueue, Settings, new PdfVisualMarkPreviewService(renderSessionFactory)));
         Navigation.Register("compress", "Navigation.Compress", "\uE73F", () => new CompressPageViewModel(Localization, fileImport, dialogs, compressService, batchQueue, Settings, compressionAnalysis));
         Navigation.Register("convert", "Navigation.Convert", "\uE8AB", () => new ConvertPageViewModel(Localization, dialogs, new ImageImportService(), validation, new PdfConvertService(validation, outputPlanning, renderSessionFactory, Logger, concurrencyGate: concurrencyGate), batchQueue, Settings));
         Navigation.Register("protect-clean", "Navigation.ProtectClean", "\uE72E", () => new ProtectCleanPageViewModel(Localization, dialogs, validation, new PdfProtectCleanService(validation, outputPlanning, Logger, concurrencyGate), batchQueue, Settings));
         Navigation.Register("batch-queue", "Navigation.BatchQueue", "\uE9D5", () => new BatchQueuePageViewModel(Localization, batchQueue, Navigation, fileShare, dialogs));
+        Navigation.Register("document-correction", "Navigation.DocumentCorrection", "\uE8B3", () => new DocumentCorrectionPageViewModel(Localization, correctionEngine, correctionService, dialogs, validation, Settings, previewNotices, Logger), isBeta: true);
+        Navigation.Register("settings", "Navigation.Settings", "\uE713", () => new SettingsPageViewModel(Localization, Settings, Theme, dialogs, ocrLanguagePacks, correctionEngine, Diagnostics, logger: Logger));
+        Navigation.Register("help", "Navigation.Help", "\uE897", () => new HelpPageViewModel(Localization));
         Navigation.Register("about", "Navigation.About", "\uE946", () => new AboutPageViewModel(Localization, Settings, updateService));
         Navigation.Register("support", "Navigation.Support", "\uEB51", () => new SupportPageViewModel(Localization, new HttpSupporterService(), Settings));
 
@@ -150,6 +159,12 @@ public sealed partial class MainWindowViewModel : BaseViewModel
                     break;
                 case AboutPageViewModel about:
                     about.RefreshLocalization();
+                    break;
+                case SettingsPageViewModel settingsPage:
+                    settingsPage.RefreshLocalization();
+                    break;
+                case HelpPageViewModel help:
+                    help.RefreshLocalization();
                     break;
                 case SupportPageViewModel support:
                     support.RefreshLocalization();

@@ -74,23 +74,33 @@ public sealed class DocumentCorrectionTests
             engine,
             new DocumentCorrectionService(engine, outputWriter: writer),
             new NoDialogs());
-        DrawPhoto(folder.File("photo.png"), spreadSplitIntoFacingPages);
+        var drawnCorners = DrawPhoto(folder.File("photo.png"), spreadSplitIntoFacingPages);
 
         await page.ImportDroppedPathsAsync([folder.File("photo.png")]);
         page.OutputFolder = folder.File("out");
+        var item = Assert.Single(page.Pages);
         if (spreadSplitIntoFacingPages)
         {
-            Assert.Single(page.Pages).SplitMode = DocumentCorrectionSplitMode.FacingPages;
+            // The spread's corners placed by hand, then split into its two pages.
+            Assert.True(item.TryApplyManualCorners(drawnCorners, item.AdjustmentRevision));
+            item.SplitMode = DocumentCorrectionSplitMode.FacingPages;
+        }
+        else
+        {
+            // The page's corners are found automatically; the user marked it as a single page.
+            item.SplitMode = DocumentCorrectionSplitMode.SinglePage;
         }
         await page.RunCommand.ExecuteAsync(null);
 
         Assert.True(page.LastResult!.IsSuccess, page.LastResult.ValidationMessageKey ?? page.LastResult.DiagnosticLogEntryId);
         Assert.Equal(spreadSplitIntoFacingPages ? 2 : 1, writer.Request!.Pages.Count);
         Assert.Equal("photo-corrected", writer.Request.OutputFileName);
+        // The drawn page has the A4 proportion, 1.414; the leaves of a split spread also get a margin
+        // beside their text. The uncorrected photo would be 1.32, its halves 2.6.
+        var (lowest, highest) = spreadSplitIntoFacingPages ? (1.30, 1.45) : (1.38, 1.45);
         foreach (var output in writer.Request.Pages)
         {
-            // The drawn page (or each leaf of the spread) has the A4 proportion, 1.414.
-            Assert.InRange(output.PixelHeight / (double)output.PixelWidth, 1.28, 1.56);
+            Assert.InRange(output.PixelHeight / (double)output.PixelWidth, lowest, highest);
         }
     }
 
@@ -109,17 +119,18 @@ public sealed class DocumentCorrectionTests
         };
 
     /// <summary>
-    /// Draws a white A4-shaped page with dark text lines (two pages side by side for a spread), turned
-    /// a little, on a dark table.
+    /// Draws a white A4-shaped page with lines of text (two pages side by side for a spread), turned
+    /// a little, on a dark table, and returns the drawn corners normalised to the photo.
     /// </summary>
-    private static void DrawPhoto(string path, bool spread)
+    private static IReadOnlyList<DocumentCorrectionPoint> DrawPhoto(string path, bool spread)
     {
+        string[] words = ["The quick brown fox jumps over", "a lazy dog near the river bank", "pack my box with five dozen"];
         using var content = new Mat(707, spread ? 1000 : 500, MatType.CV_8UC3, Scalar.All(250));
         for (var left = 0; left < content.Width; left += 500)
         {
-            for (var y = 70; y < 640; y += 28)
+            for (var line = 0; line < 22; line++)
             {
-                Cv2.Rectangle(content, new Rect(left + 55, y, 390 - (y % 3) * 40, 9), Scalar.All(20), -1);
+                Cv2.PutText(content, words[line % 3], new Point(left + 50, 80 + line * 26), HersheyFonts.HersheySimplex, 0.75, Scalar.All(25), 2, LineTypes.AntiAlias);
             }
         }
         if (spread)
@@ -127,10 +138,14 @@ public sealed class DocumentCorrectionTests
             Cv2.Line(content, new Point(500, 0), new Point(500, 706), Scalar.All(150), 3);
         }
 
-        using var photo = new Mat(1000, spread ? 1400 : 900, MatType.CV_8UC3, new Scalar(40, 45, 50));
         var (width, height) = (content.Width, content.Height);
+        var angle = 6 * Math.PI / 180;
+        using var photo = new Mat(
+            (int)((height * Math.Cos(angle) + width * Math.Sin(angle)) * 1.08),
+            (int)((width * Math.Cos(angle) + height * Math.Sin(angle)) * 1.08),
+            MatType.CV_8UC3,
+            new Scalar(40, 45, 50));
         var center = new Point2f(photo.Width / 2f, photo.Height / 2f);
-        var angle = 5 * Math.PI / 180;
         Point2f Place(float x, float y) => new(
             center.X + (float)((x - width / 2f) * Math.Cos(angle) - (y - height / 2f) * Math.Sin(angle)),
             center.Y + (float)((x - width / 2f) * Math.Sin(angle) + (y - height / 2f) * Math.Cos(angle)));
@@ -139,6 +154,9 @@ public sealed class DocumentCorrectionTests
             [Place(0, 0), Place(width, 0), Place(width, height), Place(0, height)]);
         Cv2.WarpPerspective(content, photo, transform, photo.Size(), InterpolationFlags.Linear, BorderTypes.Transparent);
         Cv2.ImWrite(path, photo);
+        return new[] { Place(0, 0), Place(width, 0), Place(width, height), Place(0, height) }
+            .Select(point => new DocumentCorrectionPoint(point.X / (photo.Width - 1d), point.Y / (photo.Height - 1d)))
+            .ToArray();
     }
 
     /// <summary>

@@ -82,6 +82,30 @@ public sealed class OcrTests
     }
 
     [Fact]
+    public async Task PdfPageThatFailsIsReportedWhileTheOtherPageGetsItsTextLayer()
+    {
+        using var folder = new TestFolder();
+        var image = DrawTextImage(folder.File("render.png"), "Rendered page text", "from the scanner");
+        var pdfPath = folder.File("scan.pdf");
+        using (var document = new PdfSharp.Pdf.PdfDocument())
+        {
+            document.AddPage();
+            document.AddPage();
+            document.Save(pdfPath);
+        }
+
+        var service = await CreateServiceAsync(folder, new FirstPageRenderer(await File.ReadAllBytesAsync(image)));
+        var result = await service.RunOcrAsync(Request([pdfPath], folder.File("out"), OcrOutputType.SearchablePdf, "eng"));
+
+        Assert.True(result.IsSuccess, result.ValidationMessageKey);
+        Assert.Equal(2, Assert.Single(result.PageFailures).PageNumber);
+        using var pdf = PdfDocument.Open(Assert.Single(result.OutputPaths));
+        Assert.Equal(2, pdf.NumberOfPages);
+        Assert.Contains("scanner", string.Join(' ', pdf.GetPage(1).GetWords().Select(word => word.Text)));
+        Assert.Empty(pdf.GetPage(2).GetWords());
+    }
+
+    [Fact]
     public async Task MissingLanguagePackIsRefusedBeforeAnyWork()
     {
         using var folder = new TestFolder();
@@ -98,7 +122,7 @@ public sealed class OcrTests
     private static OcrRequest Request(string[] inputs, string outputFolder, OcrOutputType outputType, string languageCode) =>
         new(inputs, languageCode, outputType, "1-end", outputFolder, string.Empty);
 
-    private static async Task<TesseractOcrService> CreateServiceAsync(TestFolder folder)
+    private static async Task<TesseractOcrService> CreateServiceAsync(TestFolder folder, IPdfRenderSessionFactory? pdfRenderer = null)
     {
         var tesseract = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
             .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
@@ -115,7 +139,10 @@ public sealed class OcrTests
             tessdataDirectory: folder.File("tessdata"),
             manifestPath: folder.File("languages.json"));
         await languagePacks.InstallAsync("eng");
-        return new TesseractOcrService(languagePacks, ocrEngineSessionFactory: new TesseractCliOcrEngineSessionFactory(runtime));
+        return new TesseractOcrService(
+            languagePacks,
+            ocrEngineSessionFactory: new TesseractCliOcrEngineSessionFactory(runtime),
+            pdfRenderSessionFactory: pdfRenderer);
     }
 
     private static string DrawTextImage(string path, string firstLine, string secondLine)
@@ -141,6 +168,25 @@ public sealed class OcrTests
             File.Copy(local, destinationPath);
             return Task.CompletedTask;
         }
+    }
+
+    /// <summary>Renders the first page as the given image; every other page fails to render.</summary>
+    private sealed class FirstPageRenderer(byte[] png) : IPdfRenderSessionFactory, IPdfRenderSession
+    {
+        public int PageCount => 2;
+
+        public Task<IPdfRenderSession?> OpenAsync(string path, CancellationToken cancellationToken = default) =>
+            Task.FromResult<IPdfRenderSession?>(this);
+
+        public Task<PdfRenderedPage> RenderPageAsync(int pageIndex, PdfRenderSize size, CancellationToken cancellationToken = default) =>
+            pageIndex == 0
+                ? Task.FromResult(new PdfRenderedPage(string.Empty, pageIndex, size, 1500, 420, png, "image/png", false))
+                : throw new IOException("The page could not be rendered.");
+
+        public Task<PdfRenderedPage> RenderPageToFitAsync(int pageIndex, PdfRenderSize boundingSize, CancellationToken cancellationToken = default) =>
+            RenderPageAsync(pageIndex, boundingSize, cancellationToken);
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     private sealed class SynchronousProgress(Action<ProgressInfo> report) : IProgress<ProgressInfo>

@@ -8,15 +8,15 @@ namespace BraroFen.Tests;
 public sealed class PageToolsTests
 {
     [Theory]
-    [InlineData(PdfSplitMode.ExtractRanges, "1-2, 4-end", 0, "", "101 102|104 105")]
-    [InlineData(PdfSplitMode.EveryNPages, "", 2, "", "101 102|103 104|105")]
-    [InlineData(PdfSplitMode.SinglePagePdfs, "", 0, "", "101|102|103|104|105")]
-    [InlineData(PdfSplitMode.SelectedPages, "", 0, "4 2 4", "102|104")]
-    public async Task SplitWritesOnePdfPerPlannedPart(PdfSplitMode mode, string ranges, int everyN, string selected, string expected)
+    [InlineData(nameof(PdfSplitMode.ExtractRanges), "1-2, 4-end", 0, "", "101 102|104 105")]
+    [InlineData(nameof(PdfSplitMode.EveryNPages), "", 2, "", "101 102|103 104|105")]
+    [InlineData(nameof(PdfSplitMode.SinglePagePdfs), "", 0, "", "101|102|103|104|105")]
+    [InlineData(nameof(PdfSplitMode.SelectedPages), "", 0, "4 2 4", "102|104")]
+    public async Task SplitWritesOnePdfPerPlannedPart(string mode, string ranges, int everyN, string selected, string expected)
     {
         using var folder = new TestFolder();
         var source = MakePdf(folder.File("source.pdf"), 101, 102, 103, 104, 105);
-        var request = new PdfSplitRequest(source, mode, ranges, everyN, selected.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray(), folder.File("out"), "{name} {part}");
+        var request = new PdfSplitRequest(source, Enum.Parse<PdfSplitMode>(mode), ranges, everyN, selected.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray(), folder.File("out"), "{name} {part}");
         var service = new PdfSplitService();
         var plan = service.CreatePlan(request, await new PdfFileValidationService().ValidateAsync(source));
 

@@ -1538,7 +1538,7 @@ public partial class SmartRecipesPageViewModel : ToolPageViewModel, IImportedPat
             temporaryOutputFolder,
             outputName,
             DocumentCorrectionOutputFormat.Pdf,
-            OutputCollisionBehavior: OutputCollisionBehavior.AutoRename);
+            CollisionBehavior: OutputCollisionBehavior.AutoRename);
         var result = await documentCorrectionService.ProcessAsync(request, progress, cancellationToken);
         if (result.Status == OperationResultStatus.ValidationFailure
             && string.Equals(result.ValidationMessageKey, "DocumentCorrection.Validation.RasterizationConfirmationRequired", StringComparison.Ordinal))
