@@ -1,14 +1,10 @@
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 
 namespace BraroFen.Controls;
 
-public class WorkflowEmptyState : UserControl, IComponentConnector
+public partial class WorkflowEmptyState : UserControl
 {
     public static readonly DependencyProperty TitleProperty =
         DependencyProperty.Register(
@@ -37,10 +33,6 @@ public class WorkflowEmptyState : UserControl, IComponentConnector
             typeof(ICommand),
             typeof(WorkflowEmptyState));
 
-    internal WorkflowEmptyState? Root;
-
-    private bool _contentLoaded;
-
     public WorkflowEmptyState()
     {
         InitializeComponent();
@@ -68,34 +60,5 @@ public class WorkflowEmptyState : UserControl, IComponentConnector
     {
         get => (ICommand)GetValue(ActionCommandProperty);
         set => SetValue(ActionCommandProperty, value);
-    }
-
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "8.0.29.0")]
-    public void InitializeComponent()
-    {
-        if (_contentLoaded)
-        {
-            return;
-        }
-
-        _contentLoaded = true;
-        var resourceLocater = new System.Uri("/BraroFen;V1.0.4.0;component/controls/workflowemptystate.xaml", System.UriKind.Relative);
-        System.Windows.Application.LoadComponent(this, resourceLocater);
-    }
-
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "8.0.29.0")]
-    [EditorBrowsable(EditorBrowsableState.Never)]
-    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-    {
-        if (connectionId == 1)
-        {
-            this.Root = (WorkflowEmptyState)target;
-        }
-        else
-        {
-            _contentLoaded = true;
-        }
     }
 }

@@ -56,9 +56,11 @@ public sealed partial class MainWindowViewModel : BaseViewModel
         var correctionEngine = new DocumentCorrectionEnginePackageService(new UvDocOnnxPackageValidator(), Logger);
         var correctionService = new DocumentCorrectionService(correctionEngine, pdfRenderSessionFactory: renderSessionFactory, logger: Logger, concurrencyGate: concurrencyGate);
         var previewNotices = new FeaturePreviewNoticeCoordinator(Localization, dialogs);
+        var ocrService = new TesseractOcrService(ocrLanguagePacks, logger: Logger, concurrencyGate: concurrencyGate, pdfRenderSessionFactory: renderSessionFactory);
         var compressService = new PdfCompressService(validation, outputPlanning, Logger, renderService: renderService, concurrencyGate: concurrencyGate, analysisService: compressionAnalysis);
 
         Navigation.Register("dashboard", "Navigation.Dashboard", "\uE80F", () => new DashboardPageViewModel(launchRequest, Localization, renderService, fileImport, recentFiles, dialogs, batchQueue, Navigation, Settings, renderSessionFactory));
+        Navigation.Register("smart-recipes", "Navigation.SmartRecipes", "\uE945", () => new SmartRecipesPageViewModel(Localization, fileImport, dialogs, batchQueue, outputPlanning, compressService, ocrService, Settings, ocrLanguagePacks, Logger, correctionEngine, correctionService, previewNotices));
         Navigation.Register("merge", "Navigation.Merge", "\uE8F1", () => new MergePageViewModel(Localization, fileImport, dialogs, new PdfMergeService(validation, outputPlanning, Logger, concurrencyGate), outputPlanning, batchQueue, Settings));
         Navigation.Register("organize", "Navigation.Organize", "\uE8A9", () => new OrganizePageViewModel(Localization, dialogs, validation, renderService, new PdfOrganizeService(validation, outputPlanning, Logger, concurrencyGate), outputPlanning, batchQueue, Settings));
         Navigation.Register("sign-watermark", "Navigation.SignWatermark", "\uEE56", () => new SignWatermarkPageViewModel(Localization, dialogs, validation, renderService, new PdfVisualMarkService(validation, outputPlanning, Logger, concurrencyGate), batchQueue, Settings, new PdfVisualMarkPreviewService(renderSessionFactory)));

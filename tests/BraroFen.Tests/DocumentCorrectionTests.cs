@@ -125,8 +125,9 @@ public sealed class DocumentCorrectionTests
     private static IReadOnlyList<DocumentCorrectionPoint> DrawPhoto(string path, bool spread)
     {
         string[] words = ["The quick brown fox jumps over", "a lazy dog near the river bank", "pack my box with five dozen"];
-        using var content = new Mat(707, spread ? 1000 : 500, MatType.CV_8UC3, Scalar.All(250));
-        for (var left = 0; left < content.Width; left += 500)
+        var (width, height) = (spread ? 1000 : 500, 707);
+        using var content = new Mat(height, width, MatType.CV_8UC3, Scalar.All(250));
+        for (var left = 0; left < width; left += 500)
         {
             for (var line = 0; line < 22; line++)
             {
@@ -138,7 +139,6 @@ public sealed class DocumentCorrectionTests
             Cv2.Line(content, new Point(500, 0), new Point(500, 706), Scalar.All(150), 3);
         }
 
-        var (width, height) = (content.Width, content.Height);
         var angle = 6 * Math.PI / 180;
         using var photo = new Mat(
             (int)((height * Math.Cos(angle) + width * Math.Sin(angle)) * 1.08),
@@ -164,7 +164,7 @@ public sealed class DocumentCorrectionTests
     /// outputs unwarped like source and points2d 1x2x45x31) that returns the source unchanged and the
     /// identity sampling grid, written as ONNX protobuf bytes.
     /// </summary>
-    private static byte[] CreateTinyUvDocModel()
+    internal static byte[] CreateTinyUvDocModel()
     {
         var grid = new float[2 * 45 * 31];
         for (var row = 0; row < 45; row++)

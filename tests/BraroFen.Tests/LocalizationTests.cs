@@ -4,9 +4,10 @@ namespace BraroFen.Tests;
 
 public sealed class LocalizationTests
 {
-    // A key literal passed straight to the service: localizationService.GetString("Key") or
-    // .Format("Key", ...), also across line breaks; string.Format("...") is a format, not a key.
-    private static readonly Regex KeyCall = new(@"(?<![Ss]tring)\.(GetString|Format)\(\s*""([A-Za-z][\w.]*)""", RegexOptions.Compiled);
+    // A whole key literal passed straight to the service: localizationService.GetString("Key") or
+    // .Format("Key", ...), also across line breaks; string.Format("...") is a format, not a key,
+    // and a literal followed by "+" is only the start of a built key.
+    private static readonly Regex KeyCall = new(@"(?<![Ss]tring)\.(GetString|Format)\(\s*""([A-Za-z][\w.]*\w)""\s*[,)]", RegexOptions.Compiled);
 
     [Fact]
     public void ShippedEnglishFileResolvesEveryKeyTheCodeAsksFor()

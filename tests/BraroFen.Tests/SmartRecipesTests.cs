@@ -1,0 +1,327 @@
+using System.Security.Cryptography;
+using BraroFen.ViewModels.Pages;
+using OpenCvSharp;
+using PdfSharp.Drawing;
+using PdfPig = UglyToad.PdfPig.PdfDocument;
+
+namespace BraroFen.Tests;
+
+/// <summary>
+/// The smart recipes page built with the services MainWindowViewModel hands it: PDFsharp-drawn inputs,
+/// Debian's Tesseract and the tiny UVDoc model of DocumentCorrectionTests. Only the Windows parts
+/// (Windows.Data.Pdf rendering, the correction writer's WPF PNG decoding) are replaced by ScanBoundary.
+/// </summary>
+public sealed class SmartRecipesTests
+{
+    private const string DebianTessdata = "/usr/share/tesseract-ocr/5/tessdata";
+    private readonly JsonLocalizationService localization = new();
+
+    [Fact]
+    public async Task PrepareEmailWritesASmallerCopyWithoutMetadata()
+    {
+        using var folder = new TestFolder();
+        var (page, queue, _) = await CreatePageAsync(folder);
+        var source = DrawPdf(folder.File("report.pdf"), keywords: 8000);
+
+        await page.ImportSharedPathsAsync([source]);
+        page.OutputFolder = folder.File("out");
+        await page.RunRecipeCommand.ExecuteAsync(null);
+
+        var output = Assert.Single(Assert.Single(queue.Items).OutputPaths);
+        Assert.Equal(folder.File("out/report - Taldetix.pdf"), output);
+        Assert.True(new FileInfo(output).Length < new FileInfo(source).Length);
+        using var pdf = PdfPig.Open(output);
+        Assert.True(string.IsNullOrEmpty(pdf.Information.Keywords));
+    }
+
+    [Theory]
+    [InlineData("")]
+    [InlineData("0.01 MB")]
+    public async Task UploadFriendlyCompressesStronglyOrToTheTargetSize(string target)
+    {
+        using var folder = new TestFolder();
+        var (page, queue, _) = await CreatePageAsync(folder);
+        page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == "upload-friendly");
+        var source = DrawPdf(folder.File("form.pdf"), keywords: 0);
+
+        await page.ImportSharedPathsAsync([source]);
+        page.OutputFolder = folder.File("out");
+        page.CustomTargetSizeText = target;
+        await page.RunRecipeCommand.ExecuteAsync(null);
+
+        var output = Assert.Single(Assert.Single(queue.Items).OutputPaths);
+        Assert.True(new FileInfo(output).Length < new FileInfo(source).Length);
+        // Only a target-size run reports how the result compares with the target.
+        Assert.Equal(target.Length > 0, page.ResultSummary.Contains(" MB", StringComparison.Ordinal));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task CleanScannedShowsTheBetaNoticeThenCorrectsReadsAndCommitsOneSearchablePdf(bool cancelOnFirstProgress)
+    {
+        using var folder = new TestFolder();
+        var (page, queue, dialogs) = await CreatePageAsync(folder, engineReady: true, installEnglish: true);
+        page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == "clean-scanned");
+        await page.InitialOcrLanguageLoadTask;
+        page.OcrOption = true;
+        page.SelectedOcrLanguage = page.OcrLanguages.Single(language => language.TrainedDataCode == "eng");
+        await page.ImportSharedPathsAsync([DrawPdf(folder.File("scan.pdf"), keywords: 0, lines: 0)]);
+        page.OutputFolder = folder.File("out");
+        if (cancelOnFirstProgress)
+        {
+            queue.ItemsChanged += (_, _) =>
+            {
+                if (queue.Items.Any(item => item.PercentComplete > 0)) page.CancelRecipeCommand.Execute(null);
+            };
+        }
+
+        await page.RunRecipeCommand.ExecuteAsync(null);
+
+        Assert.Equal(1, dialogs.BetaNotices);
+        if (cancelOnFirstProgress)
+        {
+            Assert.Equal(localization.GetString("SmartRecipes.Result.Cancelled"), page.ResultSummary);
+            Assert.False(Directory.Exists(folder.File("out")) && Directory.EnumerateFiles(folder.File("out")).Any());
+            return;
+        }
+
+        var output = Assert.Single(Directory.GetFiles(folder.File("out")));
+        Assert.Equal([output], Assert.Single(queue.Items).OutputPaths);
+        using var pdf = PdfPig.Open(output);
+        Assert.Contains("receipt", string.Join(' ', pdf.GetPage(1).GetWords().Select(word => word.Text)));
+    }
+
+    [Theory]
+    [InlineData("prepare-email", "SmartRecipes.Validation.SelectInput")]
+    [InlineData("clean-scanned", "SmartRecipes.Validation.DocumentCorrectionComponentRequired")]
+    public async Task RunWithoutWhatTheRecipeNeedsSaysWhyAndQueuesNothing(string recipeKey, string expectedKey)
+    {
+        using var folder = new TestFolder();
+        var (page, queue, _) = await CreatePageAsync(folder);
+        page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == recipeKey);
+        if (recipeKey == "clean-scanned")
+        {
+            await page.ImportSharedPathsAsync([DrawPdf(folder.File("scan.pdf"), keywords: 0, lines: 0)]);
+        }
+
+        page.OutputFolder = folder.File("out");
+
+        Assert.False(page.RunRecipeCommand.CanExecute(null));
+        await page.RunRecipeCommand.ExecuteAsync(null);
+        Assert.Equal(localization.GetString(expectedKey), page.ResultSummary);
+        Assert.Empty(queue.Items);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task DocumentCorrectionEngineInstallsFromThePageOrIsCancelled(bool cancel)
+    {
+        using var folder = new TestFolder();
+        var (page, _, _) = await CreatePageAsync(folder, stallDownloads: cancel);
+        page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == "clean-scanned");
+
+        var install = page.InstallDocumentCorrectionComponentCommand.ExecuteAsync(null);
+        if (cancel) page.CancelDocumentCorrectionComponentCommand.Execute(null);
+        await install;
+
+        Assert.Equal(!cancel, page.IsDocumentCorrectionEngineReady);
+        if (cancel) Assert.Equal(localization.GetString("DocumentCorrection.Engine.Status.Cancelled"), page.WorkflowStatus);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task OcrLanguageInstallsFromThePageOrIsCancelled(bool cancel)
+    {
+        using var folder = new TestFolder();
+        var (page, _, _) = await CreatePageAsync(folder, engineReady: true, stallDownloads: cancel);
+        page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == "clean-scanned");
+        await page.InitialOcrLanguageLoadTask;
+        page.OcrOption = true;
+        page.SelectedOcrLanguage = page.OcrLanguages.Single(language => language.TrainedDataCode == "eng");
+
+        var install = page.InstallSelectedOcrLanguageCommand.ExecuteAsync(null);
+        if (cancel) page.CancelOcrLanguageInstallCommand.Execute(null);
+        await install;
+
+        Assert.Equal("eng", page.SelectedOcrLanguage!.TrainedDataCode);
+        Assert.Equal(!cancel, page.SelectedOcrLanguage.IsInstalled);
+        Assert.Equal(!cancel, File.Exists(folder.File("tessdata/eng.traineddata")));
+    }
+
+    /// <summary>Builds the page with the constructor arguments MainWindowViewModel passes.</summary>
+    private async Task<(SmartRecipesPageViewModel Page, BatchQueueService Queue, Dialogs Dialogs)> CreatePageAsync(
+        TestFolder folder,
+        bool engineReady = false,
+        bool installEnglish = false,
+        bool stallDownloads = false)
+    {
+        var model = DocumentCorrectionTests.CreateTinyUvDocModel();
+        var source = new LocalSource(model, stallDownloads);
+        var engine = new DocumentCorrectionEnginePackageService(
+            new UvDocOnnxPackageValidator(),
+            package: DocumentCorrectionEnginePackage.PinnedUvDoc with
+            {
+                Version = "test-r1",
+                FileName = "test-uvdoc.onnx",
+                ExpectedSize = model.Length,
+                Sha256 = Convert.ToHexString(SHA256.HashData(model))
+            },
+            downloader: source,
+            componentsDirectory: folder.File("engine"));
+        if (engineReady)
+        {
+            await File.WriteAllBytesAsync(folder.File("uvdoc.onnx"), model);
+            await engine.ImportOfflineAsync(folder.File("uvdoc.onnx"));
+        }
+
+        var packs = new OcrLanguagePackService(source, tessdataDirectory: folder.File("tessdata"), manifestPath: folder.File("languages.json"));
+        if (installEnglish)
+        {
+            await packs.InstallAsync("eng");
+        }
+
+        // Debian's tesseract stands in for the shipped runtime folder, as in OcrTests.
+        var runtime = Directory.CreateDirectory(folder.File("runtime")).FullName;
+        File.CreateSymbolicLink(Path.Combine(runtime, "tesseract"), "/usr/bin/tesseract");
+        Directory.CreateDirectory(Path.Combine(runtime, "tessdata"));
+        File.CreateSymbolicLink(Path.Combine(runtime, "tessdata", "osd.traineddata"), Path.Combine(DebianTessdata, "osd.traineddata"));
+
+        var scan = new ScanBoundary(DrawScan());
+        var dialogs = new Dialogs();
+        var queue = new BatchQueueService();
+        var outputPlanning = new OutputPlanningService();
+        var validation = new PdfFileValidationService();
+        var page = new SmartRecipesPageViewModel(
+            localization,
+            new FileImportService(validation),
+            dialogs,
+            queue,
+            outputPlanning,
+            new PdfCompressService(validation, outputPlanning, analysisService: new CompressionAnalysisService()),
+            new TesseractOcrService(packs, ocrEngineSessionFactory: new TesseractCliOcrEngineSessionFactory(runtime), pdfRenderSessionFactory: scan),
+            null,
+            packs,
+            new DebugLog(),
+            engine,
+            new DocumentCorrectionService(engine, outputWriter: scan, pdfRenderSessionFactory: scan),
+            new FeaturePreviewNoticeCoordinator(localization, dialogs));
+        return (page, queue, dialogs);
+    }
+
+    /// <summary>A page of lines (content streams left uncompressed), with an outline and optional bulky keywords.</summary>
+    private static string DrawPdf(string path, int keywords, int lines = 600)
+    {
+        using var document = new PdfSharp.Pdf.PdfDocument();
+        document.Options.CompressContentStreams = false;
+        document.Info.Keywords = string.Join(' ', Enumerable.Repeat("draft", keywords));
+        var page = document.AddPage();
+        using (var graphics = XGraphics.FromPdfPage(page))
+        {
+            for (var line = 0; line < lines; line++)
+            {
+                graphics.DrawLine(XPens.Black, 40, 40 + line, 500, 40 + line);
+            }
+        }
+
+        document.Outlines.Add("Start", page);
+        document.Save(path);
+        return path;
+    }
+
+    /// <summary>A photographed page: white paper with two lines of text on a dark table.</summary>
+    private static byte[] DrawScan()
+    {
+        using var photo = new Mat(new Size(1100, 1400), MatType.CV_8UC3, new Scalar(40, 45, 50));
+        Cv2.Rectangle(photo, new Rect(100, 100, 900, 1200), Scalar.All(250), -1);
+        Cv2.PutText(photo, "Scanned receipt", new Point(160, 400), HersheyFonts.HersheySimplex, 2, Scalar.All(20), 5, LineTypes.AntiAlias);
+        Cv2.PutText(photo, "total paid today", new Point(160, 560), HersheyFonts.HersheySimplex, 2, Scalar.All(20), 5, LineTypes.AntiAlias);
+        return photo.ImEncode(".png");
+    }
+
+    /// <summary>
+    /// Renders every PDF page as the current image (first the scan), and writes corrected pages as a
+    /// blank one-page PDF whose rendering from then on is the corrected page.
+    /// </summary>
+    private sealed class ScanBoundary(byte[] scan) : IPdfRenderSessionFactory, IPdfRenderSession, IDocumentCorrectionPdfWriter
+    {
+        private byte[] image = scan;
+
+        public int PageCount => 1;
+
+        public Task<IPdfRenderSession?> OpenAsync(string path, CancellationToken cancellationToken = default) =>
+            Task.FromResult<IPdfRenderSession?>(this);
+
+        public Task<PdfRenderedPage> RenderPageAsync(int pageIndex, PdfRenderSize size, CancellationToken cancellationToken = default)
+        {
+            using var decoded = Cv2.ImDecode(image, ImreadModes.Color);
+            return Task.FromResult(new PdfRenderedPage(string.Empty, pageIndex, size, decoded.Width, decoded.Height, image, "image/png", false));
+        }
+
+        public Task<PdfRenderedPage> RenderPageToFitAsync(int pageIndex, PdfRenderSize boundingSize, CancellationToken cancellationToken = default) =>
+            RenderPageAsync(pageIndex, boundingSize, cancellationToken);
+
+        public Task<IReadOnlyList<string>> WriteAsync(DocumentCorrectionWriteRequest request, CancellationToken cancellationToken = default)
+        {
+            image = request.Pages[0].PngBytes;
+            Directory.CreateDirectory(request.OutputFolder);
+            var path = DrawPdf(Path.Combine(request.OutputFolder, Path.ChangeExtension(request.OutputFileName, ".pdf")), 0, 0);
+            return Task.FromResult<IReadOnlyList<string>>([path]);
+        }
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    /// <summary>
+    /// Hands out the model or Debian's copy of a language pack (the pinned English file is the same
+    /// file); a stalled source waits until the download is cancelled.
+    /// </summary>
+    private sealed class LocalSource(byte[] model, bool stall) : IVerifiedAssetDownloader, IOcrLanguagePackDownloader
+    {
+        public async Task<VerifiedAssetDownloadResult> DownloadAsync(VerifiedAssetDownloadRequest request, IProgress<ProgressInfo>? progress = null, CancellationToken cancellationToken = default)
+        {
+            await DownloadFileAsync(request.PrimarySource, request.DestinationPath, progress, cancellationToken);
+            return new VerifiedAssetDownloadResult(request.PrimarySource, 0, request.DestinationPath, model.Length, request.Sha256);
+        }
+
+        public async Task DownloadFileAsync(Uri source, string destinationPath, IProgress<ProgressInfo>? progress = null, CancellationToken cancellationToken = default)
+        {
+            await Task.Delay(stall ? Timeout.Infinite : 0, cancellationToken);
+            var pack = Path.Combine(DebianTessdata, Path.GetFileName(source.AbsolutePath));
+            await File.WriteAllBytesAsync(destinationPath, pack.EndsWith(".traineddata") ? await File.ReadAllBytesAsync(pack, cancellationToken) : model, cancellationToken);
+        }
+    }
+
+    private sealed class DebugLog : IAppLogger
+    {
+        public string LogsDirectory => "/tmp";
+        public ValueTask<string> WriteAsync(AppLogLevel level, string message, Exception? exception = null, IReadOnlyDictionary<string, string>? diagnostics = null, CancellationToken cancellationToken = default)
+        {
+            lock (this) File.AppendAllText("/tmp/smartlog.txt", $"{level} {message} {exception}\n\n");
+            return ValueTask.FromResult("x");
+        }
+    }
+
+    private sealed class Dialogs : IDialogService
+    {
+        public int BetaNotices { get; private set; }
+
+        public Task<IReadOnlyList<string>> PickFilesAsync(FilePickerRequest request, CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<string>>([]);
+
+        public Task<string?> PickSaveFileAsync(FilePickerRequest request, CancellationToken cancellationToken = default) => Task.FromResult<string?>(null);
+
+        public Task<string?> PickFolderAsync(FolderPickerRequest request, CancellationToken cancellationToken = default) => Task.FromResult<string?>(null);
+
+        public Task<bool> ConfirmAsync(ConfirmationRequest request, CancellationToken cancellationToken = default) => Task.FromResult(true);
+
+        public Task ShowErrorAsync(string title, string message, CancellationToken cancellationToken = default) => Task.CompletedTask;
+
+        public Task<FeatureBetaNoticeDecision> ShowFeatureBetaNoticeAsync(FeatureBetaNoticeRequest request, CancellationToken cancellationToken = default)
+        {
+            BetaNotices++;
+            return Task.FromResult(FeatureBetaNoticeDecision.Closed);
+        }
+    }
+}
