@@ -20,10 +20,11 @@ public sealed class SmartRecipesTests
     public async Task PrepareEmailWritesASmallerCopyWithoutMetadata()
     {
         using var folder = new TestFolder();
-        var (page, queue, _) = await CreatePageAsync(folder);
+        var (page, queue, dialogs) = await CreatePageAsync(folder);
         var source = DrawPdf(folder.File("report.pdf"), keywords: 8000);
+        dialogs.PickedFiles = [source];
 
-        await page.ImportSharedPathsAsync([source]);
+        await page.AddFilesCommand.ExecuteAsync(null);
         page.OutputFolder = folder.File("out");
         await page.RunRecipeCommand.ExecuteAsync(null);
 
@@ -37,22 +38,22 @@ public sealed class SmartRecipesTests
     [Theory]
     [InlineData("")]
     [InlineData("0.01 MB")]
-    public async Task UploadFriendlyCompressesStronglyOrToTheTargetSize(string target)
+    public async Task UploadFriendlyReportsStrongOrTargetSizeCompression(string target)
     {
+        // Image recompression and rasterizing decode with WPF, so here only the structural rewrite runs,
+        // which cannot shrink this page: the result says so against the target when one is set.
         using var folder = new TestFolder();
         var (page, queue, _) = await CreatePageAsync(folder);
         page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == "upload-friendly");
-        var source = DrawPdf(folder.File("form.pdf"), keywords: 0);
 
-        await page.ImportSharedPathsAsync([source]);
+        await page.ImportSharedPathsAsync([DrawPdf(folder.File("form.pdf"), keywords: 0)]);
         page.OutputFolder = folder.File("out");
         page.CustomTargetSizeText = target;
         await page.RunRecipeCommand.ExecuteAsync(null);
 
-        var output = Assert.Single(Assert.Single(queue.Items).OutputPaths);
-        Assert.True(new FileInfo(output).Length < new FileInfo(source).Length);
-        // Only a target-size run reports how the result compares with the target.
-        Assert.Equal(target.Length > 0, page.ResultSummary.Contains(" MB", StringComparison.Ordinal));
+        Assert.Empty(Assert.Single(queue.Items).OutputPaths);
+        Assert.StartsWith(localization.GetString("Compress.Result.NoMeaningfulReduction"), page.ResultSummary);
+        Assert.Equal(target.Length > 0, page.ResultSummary.Contains("0.01 MB", StringComparison.Ordinal));
     }
 
     [Theory]
@@ -61,7 +62,7 @@ public sealed class SmartRecipesTests
     public async Task CleanScannedShowsTheBetaNoticeThenCorrectsReadsAndCommitsOneSearchablePdf(bool cancelOnFirstProgress)
     {
         using var folder = new TestFolder();
-        var (page, queue, dialogs) = await CreatePageAsync(folder, engineReady: true, installEnglish: true);
+        var (page, queue, dialogs) = await CreatePageAsync(folder, engineReady: true);
         page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == "clean-scanned");
         await page.InitialOcrLanguageLoadTask;
         page.OcrOption = true;
@@ -114,72 +115,43 @@ public sealed class SmartRecipesTests
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task DocumentCorrectionEngineInstallsFromThePageOrIsCancelled(bool cancel)
+    [InlineData("document-correction engine")]
+    [InlineData("OCR language")]
+    public async Task CancelledInstallLeavesNothingInstalled(string component)
     {
+        // The page's install commands raise the services' change events into handlers that ask WPF's
+        // Application for its dispatcher, so this goes through the services the way the page calls them.
         using var folder = new TestFolder();
-        var (page, _, _) = await CreatePageAsync(folder, stallDownloads: cancel);
-        page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == "clean-scanned");
+        var source = new LocalSource(DocumentCorrectionTests.CreateTinyUvDocModel(), stall: true);
+        var engine = CreateEngine(folder, source);
+        var packs = CreatePacks(folder, source);
+        using var cancellation = new CancellationTokenSource();
+        var progress = new Progress<ProgressInfo>();
 
-        var install = page.InstallDocumentCorrectionComponentCommand.ExecuteAsync(null);
-        if (cancel) page.CancelDocumentCorrectionComponentCommand.Execute(null);
-        await install;
+        Task install = component == "OCR language"
+            ? packs.InstallAsync("eng", progress, cancellation.Token)
+            : engine.InstallAsync(progress, cancellation.Token);
+        cancellation.Cancel();
 
-        Assert.Equal(!cancel, page.IsDocumentCorrectionEngineReady);
-        if (cancel) Assert.Equal(localization.GetString("DocumentCorrection.Engine.Status.Cancelled"), page.WorkflowStatus);
-    }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task OcrLanguageInstallsFromThePageOrIsCancelled(bool cancel)
-    {
-        using var folder = new TestFolder();
-        var (page, _, _) = await CreatePageAsync(folder, engineReady: true, stallDownloads: cancel);
-        page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == "clean-scanned");
-        await page.InitialOcrLanguageLoadTask;
-        page.OcrOption = true;
-        page.SelectedOcrLanguage = page.OcrLanguages.Single(language => language.TrainedDataCode == "eng");
-
-        var install = page.InstallSelectedOcrLanguageCommand.ExecuteAsync(null);
-        if (cancel) page.CancelOcrLanguageInstallCommand.Execute(null);
-        await install;
-
-        Assert.Equal("eng", page.SelectedOcrLanguage!.TrainedDataCode);
-        Assert.Equal(!cancel, page.SelectedOcrLanguage.IsInstalled);
-        Assert.Equal(!cancel, File.Exists(folder.File("tessdata/eng.traineddata")));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => install);
+        Assert.NotEqual(DocumentCorrectionEngineState.Ready, engine.State);
+        Assert.DoesNotContain(await packs.GetLanguagePacksAsync(), pack => pack.IsInstalled);
     }
 
     /// <summary>Builds the page with the constructor arguments MainWindowViewModel passes.</summary>
     private async Task<(SmartRecipesPageViewModel Page, BatchQueueService Queue, Dialogs Dialogs)> CreatePageAsync(
         TestFolder folder,
-        bool engineReady = false,
-        bool installEnglish = false,
-        bool stallDownloads = false)
+        bool engineReady = false)
     {
         var model = DocumentCorrectionTests.CreateTinyUvDocModel();
-        var source = new LocalSource(model, stallDownloads);
-        var engine = new DocumentCorrectionEnginePackageService(
-            new UvDocOnnxPackageValidator(),
-            package: DocumentCorrectionEnginePackage.PinnedUvDoc with
-            {
-                Version = "test-r1",
-                FileName = "test-uvdoc.onnx",
-                ExpectedSize = model.Length,
-                Sha256 = Convert.ToHexString(SHA256.HashData(model))
-            },
-            downloader: source,
-            componentsDirectory: folder.File("engine"));
+        var engine = CreateEngine(folder, new LocalSource(model, stall: false));
+        var packs = CreatePacks(folder, new LocalSource(model, stall: false));
         if (engineReady)
         {
+            // Imported and verified before the page listens: the page's StateChanged handler reaches WPF.
             await File.WriteAllBytesAsync(folder.File("uvdoc.onnx"), model);
             await engine.ImportOfflineAsync(folder.File("uvdoc.onnx"));
-        }
-
-        var packs = new OcrLanguagePackService(source, tessdataDirectory: folder.File("tessdata"), manifestPath: folder.File("languages.json"));
-        if (installEnglish)
-        {
+            await (await engine.AcquireModelLeaseAsync()).DisposeAsync();
             await packs.InstallAsync("eng");
         }
 
@@ -204,12 +176,28 @@ public sealed class SmartRecipesTests
             new TesseractOcrService(packs, ocrEngineSessionFactory: new TesseractCliOcrEngineSessionFactory(runtime), pdfRenderSessionFactory: scan),
             null,
             packs,
-            new DebugLog(),
+            null,
             engine,
             new DocumentCorrectionService(engine, outputWriter: scan, pdfRenderSessionFactory: scan),
             new FeaturePreviewNoticeCoordinator(localization, dialogs));
         return (page, queue, dialogs);
     }
+
+    private static DocumentCorrectionEnginePackageService CreateEngine(TestFolder folder, LocalSource source) =>
+        new(
+            new UvDocOnnxPackageValidator(),
+            package: DocumentCorrectionEnginePackage.PinnedUvDoc with
+            {
+                Version = "test-r1",
+                FileName = "test-uvdoc.onnx",
+                ExpectedSize = source.Model.Length,
+                Sha256 = Convert.ToHexString(SHA256.HashData(source.Model))
+            },
+            downloader: source,
+            componentsDirectory: folder.File("engine"));
+
+    private static OcrLanguagePackService CreatePacks(TestFolder folder, LocalSource source) =>
+        new(source, tessdataDirectory: folder.File("tessdata"), manifestPath: folder.File("languages.json"));
 
     /// <summary>A page of lines (content streams left uncompressed), with an outline and optional bulky keywords.</summary>
     private static string DrawPdf(string path, int keywords, int lines = 600)
@@ -280,6 +268,8 @@ public sealed class SmartRecipesTests
     /// </summary>
     private sealed class LocalSource(byte[] model, bool stall) : IVerifiedAssetDownloader, IOcrLanguagePackDownloader
     {
+        public byte[] Model => model;
+
         public async Task<VerifiedAssetDownloadResult> DownloadAsync(VerifiedAssetDownloadRequest request, IProgress<ProgressInfo>? progress = null, CancellationToken cancellationToken = default)
         {
             await DownloadFileAsync(request.PrimarySource, request.DestinationPath, progress, cancellationToken);
@@ -294,21 +284,13 @@ public sealed class SmartRecipesTests
         }
     }
 
-    private sealed class DebugLog : IAppLogger
-    {
-        public string LogsDirectory => "/tmp";
-        public ValueTask<string> WriteAsync(AppLogLevel level, string message, Exception? exception = null, IReadOnlyDictionary<string, string>? diagnostics = null, CancellationToken cancellationToken = default)
-        {
-            lock (this) File.AppendAllText("/tmp/smartlog.txt", $"{level} {message} {exception}\n\n");
-            return ValueTask.FromResult("x");
-        }
-    }
-
     private sealed class Dialogs : IDialogService
     {
         public int BetaNotices { get; private set; }
 
-        public Task<IReadOnlyList<string>> PickFilesAsync(FilePickerRequest request, CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<string>>([]);
+        public string[] PickedFiles { get; set; } = [];
+
+        public Task<IReadOnlyList<string>> PickFilesAsync(FilePickerRequest request, CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<string>>(PickedFiles);
 
         public Task<string?> PickSaveFileAsync(FilePickerRequest request, CancellationToken cancellationToken = default) => Task.FromResult<string?>(null);
 

@@ -38,7 +38,7 @@ public partial class ConvertPageView : UserControl
         e.Effects = DataContext is ConvertPageViewModel viewModel
             && viewModel.CanEditWorkflow
             && (e.Data.GetDataPresent(DataFormats.FileDrop) || e.Data.GetDataPresent(typeof(ConvertImageFileViewModel)))
-            ? DragDropEffects.Copy
+            ? (e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.Move)
             : DragDropEffects.None;
         e.Handled = true;
     }

@@ -37,7 +37,7 @@ public partial class MergePageView : UserControl
                     viewModel.CanEditWorkflow &&
                     (e.Data.GetDataPresent(DataFormats.FileDrop) ||
                      e.Data.GetDataPresent(typeof(ImportedFileViewModel)))
-            ? DragDropEffects.Copy
+            ? (e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.Move)
             : DragDropEffects.None;
         e.Handled = true;
     }

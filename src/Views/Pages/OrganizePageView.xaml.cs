@@ -1,0 +1,36 @@
+using System.Windows;
+using System.Windows.Controls;
+using BraroFen.ViewModels.Pages;
+
+namespace BraroFen.Views.Pages;
+
+public partial class OrganizePageView : UserControl
+{
+    public OrganizePageView()
+    {
+        InitializeComponent();
+    }
+
+    private void OnPreviewDragOver(object sender, DragEventArgs e)
+    {
+        e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop)
+            ? DragDropEffects.Copy
+            : DragDropEffects.None;
+        e.Handled = true;
+    }
+
+    private async void OnDrop(object sender, DragEventArgs e)
+    {
+        e.Handled = true;
+
+        if (DataContext is not OrganizePageViewModel viewModel
+            || viewModel.IsBusy
+            || !e.Data.GetDataPresent(DataFormats.FileDrop)
+            || e.Data.GetData(DataFormats.FileDrop) is not string[] paths)
+        {
+            return;
+        }
+
+        await viewModel.OpenDroppedPathsAsync(paths);
+    }
+}
