@@ -275,6 +275,7 @@ public sealed partial class OcrPageViewModel : ToolPageViewModel, IImportedPathR
     {
         InputFiles.Clear();
         PageFailures.Clear();
+        OnPropertyChanged(nameof(HasPageFailures));
         RecognizedText = string.Empty;
         Progress = 0;
         OcrStatus = localizationService.GetString("Import.Status.Cleared");
@@ -487,11 +488,12 @@ public sealed partial class OcrPageViewModel : ToolPageViewModel, IImportedPathR
     private OcrRequest CreateRequest(OutputCollisionBehavior collisionBehavior)
     {
         var automatic = SelectedLanguage?.IsAllLanguages == true;
-        var extension = SelectedOutputType.Value == OcrOutputType.PlainText ? ".txt" : ".pdf";
+        var outputType = SelectedOutputType?.Value ?? OcrOutputType.SearchablePdf;
+        var extension = outputType == OcrOutputType.PlainText ? ".txt" : ".pdf";
         return new OcrRequest(
             InputFiles.Select(file => file.Path).ToArray(),
             automatic ? string.Empty : SelectedLanguage?.TrainedDataCode ?? string.Empty,
-            SelectedOutputType.Value,
+            outputType,
             PageRangeText,
             OutputFolder,
             settingsService is null

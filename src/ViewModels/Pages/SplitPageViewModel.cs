@@ -431,10 +431,10 @@ public sealed partial class SplitPageViewModel : ToolPageViewModel, IImportedPat
     private PdfSplitRequest CreateRequest(OutputCollisionBehavior collisionBehavior = OutputCollisionBehavior.AutoRename) =>
         new(
             SourceFile?.Path ?? string.Empty,
-            SelectedModeOption.Mode,
+            SelectedModeOption?.Mode ?? PdfSplitMode.ExtractRanges,
             RangeText,
             EveryNPages,
-            PreviewPages.Where(page => !page.IsSelected).Select(page => page.PageNumber).ToArray(),
+            PreviewPages.Where(page => page.IsSelected).Select(page => page.PageNumber).ToArray(),
             OutputFolder,
             NamingPattern,
             collisionBehavior);
@@ -467,7 +467,7 @@ public sealed partial class SplitPageViewModel : ToolPageViewModel, IImportedPat
             return "Validation.SelectAtLeastOnePdf";
         }
 
-        var modeKey = SelectedModeOption.Mode switch
+        var modeKey = (SelectedModeOption?.Mode ?? PdfSplitMode.ExtractRanges) switch
         {
             PdfSplitMode.ExtractRanges => PageRangeSpec.Parse(RangeText, pageCount).ValidationMessageKey,
             PdfSplitMode.EveryNPages when EveryNPages < 1 => "Split.Validation.EveryNRequired",
