@@ -171,8 +171,7 @@ public sealed partial class TesseractOcrService : IOcrService
             return false;
         }
 
-        return !pageLines.Any(candidate => !ReferenceEquals(candidate, line)
-            && candidate != line
+        return !pageLines.Any(candidate => candidate != line
             && AreNeighbouringLinesAtSameScale(line, candidate));
     }
 

@@ -37,6 +37,7 @@ public sealed partial class MainWindowViewModel : BaseViewModel
         Theme = new ThemeService(Settings);
         Navigation = new NavigationService();
         AccessibilitySettings = new SystemAccessibilitySettingsService();
+        AccessibilitySettings.Refresh();
         Diagnostics = new LocalDiagnosticService(Logger);
 
         var dialogs = new WpfDialogService(Settings);
@@ -64,13 +65,13 @@ public sealed partial class MainWindowViewModel : BaseViewModel
         Navigation.Register("merge", "Navigation.Merge", "\uE8F1", () => new MergePageViewModel(Localization, fileImport, dialogs, new PdfMergeService(validation, outputPlanning, Logger, concurrencyGate), outputPlanning, batchQueue, Settings));
         Navigation.Register("organize", "Navigation.Organize", "\uE8A9", () => new OrganizePageViewModel(Localization, dialogs, validation, renderService, new PdfOrganizeService(validation, outputPlanning, Logger, concurrencyGate), outputPlanning, batchQueue, Settings));
         Navigation.Register("split", "Navigation.Split", "\uE8C6", () => new SplitPageViewModel(Localization, dialogs, validation, renderService, new PdfSplitService(validation, Logger, concurrencyGate: concurrencyGate), batchQueue, Settings));
-        Navigation.Register("sign-watermark", "Navigation.SignWatermark", "\uEE56", () => new SignWatermarkPageViewModel(Localization, dialogs, validation, renderService, new PdfVisualMarkService(validation, outputPlanning, Logger, concurrencyGate), batchQueue, Settings, new PdfVisualMarkPreviewService(renderSessionFactory)));
         Navigation.Register("compress", "Navigation.Compress", "\uE73F", () => new CompressPageViewModel(Localization, fileImport, dialogs, compressService, batchQueue, Settings, compressionAnalysis));
         Navigation.Register("convert", "Navigation.Convert", "\uE8AB", () => new ConvertPageViewModel(Localization, dialogs, new ImageImportService(), validation, new PdfConvertService(validation, outputPlanning, renderSessionFactory, Logger, concurrencyGate: concurrencyGate), batchQueue, Settings));
-        Navigation.Register("protect-clean", "Navigation.ProtectClean", "\uE72E", () => new ProtectCleanPageViewModel(Localization, dialogs, validation, new PdfProtectCleanService(validation, outputPlanning, Logger, concurrencyGate), batchQueue, Settings));
-        Navigation.Register("batch-queue", "Navigation.BatchQueue", "\uE9D5", () => new BatchQueuePageViewModel(Localization, batchQueue, Navigation, fileShare, dialogs));
         Navigation.Register("document-correction", "Navigation.DocumentCorrection", "\uE8B3", () => new DocumentCorrectionPageViewModel(Localization, correctionEngine, correctionService, dialogs, validation, Settings, previewNotices, Logger), isBeta: true);
         Navigation.Register("ocr", "Navigation.OCR", "\uE8D2", () => new OcrPageViewModel(Localization, dialogs, ocrService, ocrLanguagePacks, batchQueue, Settings, Logger));
+        Navigation.Register("sign-watermark", "Navigation.SignWatermark", "\uEE56", () => new SignWatermarkPageViewModel(Localization, dialogs, validation, renderService, new PdfVisualMarkService(validation, outputPlanning, Logger, concurrencyGate), batchQueue, Settings, new PdfVisualMarkPreviewService(renderSessionFactory)));
+        Navigation.Register("protect-clean", "Navigation.ProtectClean", "\uE72E", () => new ProtectCleanPageViewModel(Localization, dialogs, validation, new PdfProtectCleanService(validation, outputPlanning, Logger, concurrencyGate), batchQueue, Settings));
+        Navigation.Register("batch-queue", "Navigation.BatchQueue", "\uE9D5", () => new BatchQueuePageViewModel(Localization, batchQueue, Navigation, fileShare, dialogs));
         Navigation.Register("settings", "Navigation.Settings", "\uE713", () => new SettingsPageViewModel(Localization, Settings, Theme, dialogs, ocrLanguagePacks, correctionEngine, Diagnostics, logger: Logger));
         Navigation.Register("help", "Navigation.Help", "\uE897", () => new HelpPageViewModel(Localization));
         Navigation.Register("about", "Navigation.About", "\uE946", () => new AboutPageViewModel(Localization, Settings, updateService));

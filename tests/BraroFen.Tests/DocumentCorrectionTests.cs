@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -15,7 +13,7 @@ public sealed class DocumentCorrectionTests
     {
         using var folder = new TestFolder();
         var model = CreateTinyUvDocModel();
-        using var server = new LocalFileServer(model);
+        using var server = ServeModel(model);
         var engine = CreateEngineService(folder, CreatePackage(model, server));
 
         var installed = await engine.InstallAsync();
@@ -41,7 +39,7 @@ public sealed class DocumentCorrectionTests
         using var folder = new TestFolder();
         var model = CreateTinyUvDocModel();
         var notAModel = RandomNumberGenerator.GetBytes(2048);
-        using var server = new LocalFileServer(notAModel);
+        using var server = ServeModel(notAModel);
         var engine = CreateEngineService(folder, CreatePackage(attempt.EndsWith("no model") ? notAModel : model, server));
         await File.WriteAllBytesAsync(folder.File("offline.onnx"), notAModel);
 
@@ -106,6 +104,10 @@ public sealed class DocumentCorrectionTests
 
     private static DocumentCorrectionEnginePackageService CreateEngineService(TestFolder folder, DocumentCorrectionEnginePackage package) =>
         new(new UvDocOnnxPackageValidator(), package: package, componentsDirectory: folder.File("engine"));
+
+    /// <summary>Serves the file as the package's primary and fallback source.</summary>
+    private static LocalFileServer ServeModel(byte[] file) =>
+        new(new() { ["/a/test-uvdoc.onnx"] = file, ["/b/test-uvdoc.onnx"] = file });
 
     private static DocumentCorrectionEnginePackage CreatePackage(byte[] file, LocalFileServer? server) =>
         DocumentCorrectionEnginePackage.PinnedUvDoc with
@@ -233,46 +235,5 @@ public sealed class DocumentCorrectionTests
         public Task<bool> ConfirmAsync(ConfirmationRequest request, CancellationToken cancellationToken = default) => Task.FromResult(false);
 
         public Task ShowErrorAsync(string title, string message, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    }
-
-    /// <summary>Serves one file under every path on 127.0.0.1.</summary>
-    private sealed class LocalFileServer : IDisposable
-    {
-        private readonly HttpListener listener = new();
-        private readonly byte[] file;
-
-        public LocalFileServer(byte[] file)
-        {
-            this.file = file;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            BaseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            listener.Prefixes.Add(BaseUrl);
-            listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
-
-        public string BaseUrl { get; }
-
-        public void Dispose() => listener.Close();
-
-        private async Task ServeAsync()
-        {
-            while (listener.IsListening)
-            {
-                try
-                {
-                    var context = await listener.GetContextAsync();
-                    context.Response.ContentLength64 = file.Length;
-                    await context.Response.OutputStream.WriteAsync(file);
-                    context.Response.Close();
-                }
-                catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or InvalidOperationException)
-                {
-                    return;
-                }
-            }
-        }
     }
 }

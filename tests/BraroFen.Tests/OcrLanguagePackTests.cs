@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 
 namespace BraroFen.Tests;
@@ -76,72 +74,20 @@ public sealed class OcrLanguagePackTests
 
     private static OcrLanguagePackService CreateService(TestFolder folder, LocalFileServer server, params (string Code, byte[] File)[] languages)
     {
+        string Url(string source, string code) => $"{server.BaseUrl}{source}/{code}.traineddata";
         var catalog = new OcrLanguageManifest("test", "test-ref", languages.Select(language => new OcrLanguagePack(
             language.Code,
             language.Code,
-            server.Url("a", language.Code),
+            Url("a", language.Code),
             language.File.Length,
             Convert.ToHexString(SHA256.HashData(language.File)),
             string.Empty,
             string.Empty,
             OcrLanguageInstallState.NotInstalled,
-            [server.Url("a", language.Code), server.Url("b", language.Code)])).ToArray());
+            [Url("a", language.Code), Url("b", language.Code)])).ToArray());
         return new OcrLanguagePackService(
             catalog: catalog,
             tessdataDirectory: folder.File("tessdata"),
             manifestPath: folder.File("ocr-language-manifest.json"));
-    }
-
-    /// <summary>Serves the given files on 127.0.0.1 and answers 404 for any other path.</summary>
-    private sealed class LocalFileServer : IDisposable
-    {
-        private readonly HttpListener listener = new();
-        private readonly Dictionary<string, byte[]> files;
-        private readonly string baseUrl;
-
-        public LocalFileServer(Dictionary<string, byte[]> files)
-        {
-            this.files = files;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            this.baseUrl = $"http://127.0.0.1:{port}/";
-            this.listener.Prefixes.Add(this.baseUrl);
-            this.listener.Start();
-            _ = Task.Run(this.ServeAsync);
-        }
-
-        public string Url(string folder, string code) => $"{this.baseUrl}{folder}/{code}.traineddata";
-
-        public void Dispose() => this.listener.Close();
-
-        private async Task ServeAsync()
-        {
-            while (this.listener.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await this.listener.GetContextAsync();
-                }
-                catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or InvalidOperationException)
-                {
-                    return;
-                }
-
-                if (this.files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
-                {
-                    context.Response.ContentLength64 = body.Length;
-                    await context.Response.OutputStream.WriteAsync(body);
-                }
-                else
-                {
-                    context.Response.StatusCode = 404;
-                }
-
-                context.Response.Close();
-            }
-        }
     }
 }

@@ -122,7 +122,8 @@ public sealed class OcrTests
     private static OcrRequest Request(string[] inputs, string outputFolder, OcrOutputType outputType, string languageCode) =>
         new(inputs, languageCode, outputType, "1-end", outputFolder, string.Empty);
 
-    private static async Task<TesseractOcrService> CreateServiceAsync(TestFolder folder, IPdfRenderSessionFactory? pdfRenderer = null)
+    /// <summary>A runtime folder as the program ships it: the tesseract program and its osd data.</summary>
+    internal static string CreateRuntime(TestFolder folder)
     {
         var tesseract = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)
             .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
@@ -133,7 +134,11 @@ public sealed class OcrTests
         File.CreateSymbolicLink(Path.Combine(runtime, "tesseract"), tesseract);
         Directory.CreateDirectory(Path.Combine(runtime, "tessdata"));
         File.CreateSymbolicLink(Path.Combine(runtime, "tessdata", "osd.traineddata"), Path.Combine(DebianTessdata, "osd.traineddata"));
+        return runtime;
+    }
 
+    private static async Task<TesseractOcrService> CreateServiceAsync(TestFolder folder, IPdfRenderSessionFactory? pdfRenderer = null)
+    {
         var languagePacks = new OcrLanguagePackService(
             new TessdataCopyDownloader(),
             tessdataDirectory: folder.File("tessdata"),
@@ -141,7 +146,7 @@ public sealed class OcrTests
         await languagePacks.InstallAsync("eng");
         return new TesseractOcrService(
             languagePacks,
-            ocrEngineSessionFactory: new TesseractCliOcrEngineSessionFactory(runtime),
+            ocrEngineSessionFactory: new TesseractCliOcrEngineSessionFactory(CreateRuntime(folder)),
             pdfRenderSessionFactory: pdfRenderer);
     }
 

@@ -156,10 +156,7 @@ public sealed class SmartRecipesTests
         }
 
         // Debian's tesseract stands in for the shipped runtime folder, as in OcrTests.
-        var runtime = Directory.CreateDirectory(folder.File("runtime")).FullName;
-        File.CreateSymbolicLink(Path.Combine(runtime, "tesseract"), "/usr/bin/tesseract");
-        Directory.CreateDirectory(Path.Combine(runtime, "tessdata"));
-        File.CreateSymbolicLink(Path.Combine(runtime, "tessdata", "osd.traineddata"), Path.Combine(DebianTessdata, "osd.traineddata"));
+        var runtime = OcrTests.CreateRuntime(folder);
 
         var scan = new ScanBoundary(DrawScan());
         var dialogs = new Dialogs();

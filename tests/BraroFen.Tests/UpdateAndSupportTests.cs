@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using BraroFen.ViewModels.Pages;
 
 namespace BraroFen.Tests;
@@ -58,36 +57,16 @@ public sealed class UpdateAndSupportTests
     public async Task SupportersComeFromTheServerThenFromTheCacheWhenItIsDown()
     {
         using var folder = new TestFolder();
-        var port = FreePort();
-        var url = $"http://127.0.0.1:{port}/supporters.json";
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var serving = Task.Run(async () =>
-        {
-            var context = await listener.GetContextAsync();
-            var bytes = "{\"supporters\":[\" Ada \",\"\",\"Grace\"]}"u8.ToArray();
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        });
+        using var server = new LocalFileServer(new() { ["/supporters.json"] = "{\"supporters\":[\" Ada \",\"\",\"Grace\"]}"u8.ToArray() });
+        var url = server.BaseUrl + "supporters.json";
 
         var fromServer = await new HttpSupporterService(supportersUrl: url, cacheFilePath: folder.File("cache.json")).GetSupportersAsync();
-        await serving;
-        listener.Stop();
+        server.Dispose();
         var fromCache = await new HttpSupporterService(supportersUrl: url, cacheFilePath: folder.File("cache.json")).GetSupportersAsync();
         var withoutCache = await new HttpSupporterService(supportersUrl: url, cacheFilePath: folder.File("none.json")).GetSupportersAsync();
 
         Assert.Equal(["Ada", "Grace"], fromServer);
         Assert.Equal(["Ada", "Grace"], fromCache);
         Assert.Empty(withoutCache);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }
