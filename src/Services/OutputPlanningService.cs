@@ -4,7 +4,6 @@
  * under AutoRename an existing file's name, gets the " (n)" suffix that TemporaryOutputFile uses.
  */
 using System.Globalization;
-using System.Text.RegularExpressions;
 using BraroFen.Models;
 
 namespace BraroFen.Services;
@@ -12,10 +11,6 @@ namespace BraroFen.Services;
 public sealed class OutputPlanningService : IOutputPlanningService
 {
     private const string FallbackFileName = "Taldetix Output.pdf";
-
-    private static readonly Regex NumberedFileNamePattern = new(
-        @"^(?<name>.*) \((?<number>[1-9][0-9]*)\)$",
-        RegexOptions.CultureInvariant | RegexOptions.Compiled);
 
     public OutputPlan CreateSafeCopyPlan(
         string sourcePath,
@@ -78,21 +73,11 @@ public sealed class OutputPlanningService : IOutputPlanningService
     /// </summary>
     private static string FindFreeNumberedPath(string folder, string fileName, ISet<string> reservedPaths)
     {
-        var extension = Path.GetExtension(fileName);
-        var baseName = Path.GetFileNameWithoutExtension(fileName);
-        var number = 1;
-        var match = NumberedFileNamePattern.Match(baseName);
-        if (match.Success
-            && int.TryParse(match.Groups["number"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var existingNumber)
-            && existingNumber < int.MaxValue)
+        for (var number = TemporaryOutputFile.GetInitialNumberedSuffix(Path.Combine(folder, fileName), out var basePath);
+             number < int.MaxValue;
+             number++)
         {
-            baseName = match.Groups["name"].Value;
-            number = existingNumber + 1;
-        }
-
-        for (; number < int.MaxValue; number++)
-        {
-            var candidate = Path.Combine(folder, $"{baseName} ({number}){extension}");
+            var candidate = TemporaryOutputFile.CreateNumberedPath(basePath, number);
             if (!reservedPaths.Contains(candidate) && !File.Exists(candidate))
             {
                 return candidate;

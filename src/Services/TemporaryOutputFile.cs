@@ -118,7 +118,7 @@ internal static class TemporaryOutputFile
         }
     }
 
-    private static int GetInitialNumberedSuffix(string requestedPath, out string basePath)
+    internal static int GetInitialNumberedSuffix(string requestedPath, out string basePath)
     {
         var directory = Path.GetDirectoryName(requestedPath) ?? string.Empty;
         var extension = Path.GetExtension(requestedPath);
@@ -141,7 +141,7 @@ internal static class TemporaryOutputFile
         return 1;
     }
 
-    private static string CreateNumberedPath(string basePath, int number)
+    internal static string CreateNumberedPath(string basePath, int number)
     {
         if (number < 1)
         {
