@@ -50,7 +50,8 @@ public sealed partial class MainWindowViewModel : BaseViewModel
         var thumbnailCache = new PdfThumbnailMemoryCache(settings.ThumbnailCacheLimitMb * 1024L * 1024L);
         var renderService = new WindowsPdfRenderService(Logger, thumbnailCache);
         var renderSessionFactory = new WindowsPdfRenderSessionFactory();
-        var fileShare = new WindowsFileShareService();
+        var fileShare = WindowsFileShareService.Shared;
+        fileShare.ConfigureLocalization(Localization);
         engagementPrompts = new EngagementPromptCoordinator(Settings, Localization, dialogs);
         var compressionAnalysis = new CompressionAnalysisService();
         var ocrLanguagePacks = new OcrLanguagePackService(logger: Logger);
@@ -100,6 +101,14 @@ public sealed partial class MainWindowViewModel : BaseViewModel
             if (e.PropertyName == nameof(NavigationService.CurrentItem) && Navigation.CurrentItem is { } current)
             {
                 Settings.Current.LastNavigationKey = current.Key;
+                if (current.Page is DashboardPageViewModel dashboard)
+                {
+                    dashboard.RefreshDashboardState();
+                }
+                else
+                {
+                    (Navigation.Items.First(item => item.Key == "dashboard").CreatedPage as DashboardPageViewModel)?.CancelPreviewRendering();
+                }
             }
         };
     }
