@@ -29,7 +29,7 @@ public partial class App : Application
 
         activationBroker = new AppActivationBroker();
         if (launchRequest.HasInitialContent
-            && activationBroker.TryForwardAsync(e.Args, TimeSpan.FromMilliseconds(900)).GetAwaiter().GetResult())
+            && activationBroker.TryForwardAsync(launchRequest, TimeSpan.FromMilliseconds(900)).GetAwaiter().GetResult())
         {
             Shutdown();
             return;

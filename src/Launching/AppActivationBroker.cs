@@ -12,9 +12,13 @@ public sealed class AppActivationBroker(string? pipeName = null) : IDisposable
     private readonly string pipeName = pipeName ?? "BraroFen.Activation." + Environment.UserName;
     private readonly CancellationTokenSource listening = new();
 
-    /// <summary>Sends the arguments to a running instance; false when none answered in time.</summary>
-    public async Task<bool> TryForwardAsync(string[] arguments, TimeSpan timeout)
+    /// <summary>
+    /// Sends the request's full file paths to a running instance, so that its own working folder
+    /// does not change them; false when none answered in time.
+    /// </summary>
+    public async Task<bool> TryForwardAsync(LaunchRequest request, TimeSpan timeout)
     {
+        var arguments = request.Files.Select(file => file.Path).ToArray();
         try
         {
             await using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.Out, PipeOptions.Asynchronous);
@@ -48,6 +52,11 @@ public sealed class AppActivationBroker(string? pipeName = null) : IDisposable
                 }
                 catch (OperationCanceledException)
                 {
+                    return;
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    // Another window already listens under this name; this one stays without a listener.
                     return;
                 }
                 catch (Exception exception) when (exception is IOException or JsonException)

@@ -33,13 +33,14 @@ public sealed class StartupTests
     }
 
     [Fact]
-    public async Task SecondLaunchForwardsItsArgumentsToTheRunningInstance()
+    public async Task SecondLaunchForwardsItsFilesAsFullPathsToTheRunningInstance()
     {
         var pipeName = "brarofen-test-" + Guid.NewGuid().ToString("N");
         var received = new TaskCompletionSource<string[]>();
         using var running = new AppActivationBroker(pipeName);
         using var second = new AppActivationBroker(pipeName);
-        Assert.False(await second.TryForwardAsync(["a.pdf"], TimeSpan.FromMilliseconds(200)));
+        var request = CommandLineLaunchParser.Parse(["a.pdf", "b.pdf"]);
+        Assert.False(await second.TryForwardAsync(request, TimeSpan.FromMilliseconds(200)));
 
         running.StartListening(arguments =>
         {
@@ -47,7 +48,8 @@ public sealed class StartupTests
             return Task.CompletedTask;
         });
 
-        Assert.True(await second.TryForwardAsync(["a.pdf", "b.pdf"], TimeSpan.FromSeconds(5)));
-        Assert.Equal(["a.pdf", "b.pdf"], await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        // The running instance has its own working folder, so it gets the full paths resolved here.
+        Assert.True(await second.TryForwardAsync(request, TimeSpan.FromSeconds(5)));
+        Assert.Equal([Path.GetFullPath("a.pdf"), Path.GetFullPath("b.pdf")], await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 }
