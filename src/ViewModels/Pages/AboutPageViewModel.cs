@@ -60,6 +60,7 @@ public sealed partial class AboutPageViewModel : BaseViewModel
     private string latestVersion = string.Empty;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasLatestReleaseDate))]
     private string latestReleaseDate = string.Empty;
 
     [ObservableProperty]
@@ -457,8 +458,9 @@ public sealed partial class AboutPageViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// The generated setters notify only their own properties, plus CanOpenRelease for the URL. The
-    /// derived display texts are therefore notified by hand at the end.
+    /// The generated setters notify only their own properties, plus CanOpenRelease for the URL and
+    /// HasLatestReleaseDate for the date. The derived display texts are therefore notified by hand
+    /// at the end.
     /// </summary>
     private void ApplyManifest(UpdateManifest manifest)
     {
