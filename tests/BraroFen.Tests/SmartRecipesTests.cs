@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text;
 using BraroFen.ViewModels.Pages;
 using OpenCvSharp;
 using PdfSharp.Drawing;
@@ -91,6 +92,24 @@ public sealed class SmartRecipesTests
         Assert.Equal([output], Assert.Single(queue.Items).OutputPaths);
         using var pdf = PdfPig.Open(output);
         Assert.Contains("receipt", string.Join(' ', pdf.GetPage(1).GetWords().Select(word => word.Text)));
+    }
+
+    [Fact]
+    public async Task CleanScannedCommitsTheCompressedResultUnderThePlannedName()
+    {
+        using var folder = new TestFolder();
+        var (page, queue, _) = await CreatePageAsync(folder, engineReady: true);
+        page.SelectedRecipe = page.Recipes.Single(recipe => recipe.Key == "clean-scanned");
+        page.CompressOption = true;
+        await page.ImportSharedPathsAsync([DrawPdf(folder.File("scan.pdf"), keywords: 0, lines: 0)]);
+        page.OutputFolder = folder.File("out");
+        var planned = page.PlannedOutputPath;
+
+        await page.RunRecipeCommand.ExecuteAsync(null);
+
+        // The corrected page carries 20 KB of leftover bytes that compression's rewrite drops.
+        Assert.Equal([planned], Assert.Single(queue.Items).OutputPaths);
+        Assert.True(new FileInfo(planned).Length < 20_000);
     }
 
     [Theory]
@@ -228,7 +247,8 @@ public sealed class SmartRecipesTests
 
     /// <summary>
     /// Renders every PDF page as the current image (first the scan), and writes corrected pages as a
-    /// blank one-page PDF whose rendering from then on is the corrected page.
+    /// blank one-page PDF whose rendering from then on is the corrected page; like an edited file, it
+    /// carries leftover bytes before its last end marker.
     /// </summary>
     private sealed class ScanBoundary(byte[] scan) : IPdfRenderSessionFactory, IPdfRenderSession, IDocumentCorrectionPdfWriter
     {
@@ -253,6 +273,8 @@ public sealed class SmartRecipesTests
             image = request.Pages[0].PngBytes;
             Directory.CreateDirectory(request.OutputFolder);
             var path = DrawPdf(Path.Combine(request.OutputFolder, Path.ChangeExtension(request.OutputFileName, ".pdf")), 0, 0);
+            var text = File.ReadAllText(path, Encoding.Latin1);
+            File.AppendAllText(path, "%" + new string('x', 20_000) + "\n" + text[text.LastIndexOf("startxref", StringComparison.Ordinal)..], Encoding.Latin1);
             return Task.FromResult<IReadOnlyList<string>>([path]);
         }
 

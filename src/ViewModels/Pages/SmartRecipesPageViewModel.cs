@@ -1495,11 +1495,9 @@ public partial class SmartRecipesPageViewModel : ToolPageViewModel, IImportedPat
                         execution,
                         progress.CreateStage(stageIndex, stageCount),
                         cancellationToken,
-                        execution.OutputFolder,
-                        collisionBehavior);
-                    return outputPaths.Count == 0
-                        ? await CommitIntermediateOutputAsync(workingPath, execution, collisionBehavior, cancellationToken)
-                        : outputPaths;
+                        tempFolder,
+                        OutputCollisionBehavior.AutoRename);
+                    return await CommitIntermediateOutputAsync(outputPaths.Count == 0 ? workingPath : outputPaths[0], execution, collisionBehavior, cancellationToken);
                 }
                 catch (OperationCanceledException)
                 {
