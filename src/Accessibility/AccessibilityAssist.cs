@@ -498,8 +498,9 @@ public static partial class AccessibilityAssist
                 break;
 
             case HeaderedContentControl headered:
+                int countBeforeHeader = candidates.Count;
                 CollectTextCandidates(headered.Header, target, candidates);
-                if (candidates.Count == 0)
+                if (candidates.Count == countBeforeHeader)
                 {
                     CollectTextCandidates(headered.Content, target, candidates);
                 }
