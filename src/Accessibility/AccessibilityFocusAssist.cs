@@ -393,8 +393,13 @@ public static class AccessibilityFocusAssist
         state.HelpTextDescriptor = DependencyPropertyDescriptor.FromProperty(
             AutomationProperties.HelpTextProperty,
             element.GetType());
-        state.HelpTextDescriptor?.AddValueChanged(element, OnRoleHelpTextChanged);
+        if (element.IsLoaded)
+        {
+            state.HelpTextDescriptor?.AddValueChanged(element, OnRoleHelpTextChanged);
+        }
+
         element.Loaded += OnRoleElementLoaded;
+        element.Unloaded += OnRoleElementUnloaded;
         state.IsRegistered = true;
 
         lock (ShortcutHelpSync)
@@ -413,6 +418,7 @@ public static class AccessibilityFocusAssist
         RemoveAppliedGuidance(element, state);
         state.HelpTextDescriptor?.RemoveValueChanged(element, OnRoleHelpTextChanged);
         element.Loaded -= OnRoleElementLoaded;
+        element.Unloaded -= OnRoleElementUnloaded;
         state.IsRegistered = false;
         state.IsRefreshQueued = false;
     }
@@ -421,7 +427,22 @@ public static class AccessibilityFocusAssist
     {
         if (sender is FrameworkElement element)
         {
+            if (ShortcutHelpStates.TryGetValue(element, out var state))
+            {
+                state.HelpTextDescriptor?.RemoveValueChanged(element, OnRoleHelpTextChanged);
+                state.HelpTextDescriptor?.AddValueChanged(element, OnRoleHelpTextChanged);
+            }
+
             ApplyShortcutHelp(element);
+        }
+    }
+
+    private static void OnRoleElementUnloaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement element
+            && ShortcutHelpStates.TryGetValue(element, out var state))
+        {
+            state.HelpTextDescriptor?.RemoveValueChanged(element, OnRoleHelpTextChanged);
         }
     }
 
