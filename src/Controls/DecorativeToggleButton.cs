@@ -17,7 +17,8 @@ public sealed class DecorativeToggleButton : ToggleButton
 
     private sealed class DecorativeToggleButtonAutomationPeer(ToggleButton owner) : ToggleButtonAutomationPeer(owner)
     {
-        protected override bool IsControlElementCore() => false;
-        protected override bool IsContentElementCore() => false;
+        protected override bool IsControlElementCore() => true;
+        protected override bool IsContentElementCore() => true;
+        protected override List<AutomationPeer> GetChildrenCore() => new List<AutomationPeer>();
     }
 }
