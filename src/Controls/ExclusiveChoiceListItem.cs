@@ -70,6 +70,10 @@ public sealed class ExclusiveChoiceListItem : ListBoxItem
             {
                 throw new ElementNotEnabledException();
             }
+            if (Item.IsSelected)
+            {
+                throw new InvalidOperationException();
+            }
             Item.Dispatcher.Invoke(() => Item.SetCurrentValue(ListBoxItem.IsSelectedProperty, false));
         }
         public void Select() => SetSelected();
