@@ -29,7 +29,7 @@ public sealed class PageRangeSpec
         var pages = new SortedSet<int>();
         foreach (var segment in Segments)
         {
-            var end = segment.ResolveEndPage(pageCount);
+            var end = Math.Min(segment.ResolveEndPage(pageCount), pageCount);
             for (var page = segment.StartPage; page <= end; page++)
             {
                 if (page <= pageCount)
