@@ -610,120 +610,127 @@ public sealed class DocumentCorrectionService : IDocumentCorrectionService, IPro
         var selectedQuality = baselineQuality;
         var geometryCorrected = portrait.Clone();
         var wasGeometryCorrected = false;
-
-        if (allowNonLinearDewarp)
+        try
         {
-            var request = new DocumentDewarpRequest(
-                DocumentImageDecoder.CopyRgb24(portrait),
-                portrait.Width,
-                portrait.Height);
-            dewarp = await engine.DewarpAsync(request, cancellationToken).ConfigureAwait(false);
-            warningKeys.AddRange(dewarp.WarningKeys);
-            if (CanApplyDewarp(dewarp))
+            if (allowNonLinearDewarp)
             {
-                using var firstCandidate = ApplyDewarpGrid(portrait, dewarp, cancellationToken);
-                var firstQuality = DocumentGeometryQualityEvaluator.Analyze(firstCandidate, cancellationToken);
-                if (DocumentGeometryQualityEvaluator.IsMeasurableImprovement(baselineQuality, firstQuality))
+                var request = new DocumentDewarpRequest(
+                    DocumentImageDecoder.CopyRgb24(portrait),
+                    portrait.Width,
+                    portrait.Height);
+                dewarp = await engine.DewarpAsync(request, cancellationToken).ConfigureAwait(false);
+                warningKeys.AddRange(dewarp.WarningKeys);
+                if (CanApplyDewarp(dewarp))
                 {
-                    geometryCorrected.Dispose();
-                    geometryCorrected = firstCandidate.Clone();
-                    selectedQuality = firstQuality;
-                    wasGeometryCorrected = true;
-
-                    // A page that is already flat must not pay for another model call merely to prove it once more.
-                    if (!firstQuality.IsFlat)
+                    using var firstCandidate = ApplyDewarpGrid(portrait, dewarp, cancellationToken);
+                    var firstQuality = DocumentGeometryQualityEvaluator.Analyze(firstCandidate, cancellationToken);
+                    if (DocumentGeometryQualityEvaluator.IsMeasurableImprovement(baselineQuality, firstQuality))
                     {
-                        var secondRequest = new DocumentDewarpRequest(
-                            DocumentImageDecoder.CopyRgb24(firstCandidate),
-                            firstCandidate.Width,
-                            firstCandidate.Height);
-                        var secondDewarp = await engine.DewarpAsync(secondRequest, cancellationToken).ConfigureAwait(false);
-                        if (CanApplyDewarp(secondDewarp))
+                        geometryCorrected.Dispose();
+                        geometryCorrected = firstCandidate.Clone();
+                        selectedQuality = firstQuality;
+                        wasGeometryCorrected = true;
+
+                        // A page that is already flat must not pay for another model call merely to prove it once more.
+                        if (!firstQuality.IsFlat)
                         {
-                            using var secondCandidate = ApplyDewarpGrid(firstCandidate, secondDewarp, cancellationToken);
-                            var secondQuality = DocumentGeometryQualityEvaluator.Analyze(secondCandidate, cancellationToken);
-                            if (DocumentGeometryQualityEvaluator.IsMeasurableImprovement(firstQuality, secondQuality)
-                                && DocumentGeometryQualityEvaluator.IsMeasurableImprovement(baselineQuality, secondQuality))
+                            var secondRequest = new DocumentDewarpRequest(
+                                DocumentImageDecoder.CopyRgb24(firstCandidate),
+                                firstCandidate.Width,
+                                firstCandidate.Height);
+                            var secondDewarp = await engine.DewarpAsync(secondRequest, cancellationToken).ConfigureAwait(false);
+                            if (CanApplyDewarp(secondDewarp))
                             {
-                                geometryCorrected.Dispose();
-                                geometryCorrected = secondCandidate.Clone();
-                                selectedQuality = secondQuality;
-                                warningKeys.AddRange(secondDewarp.WarningKeys);
+                                using var secondCandidate = ApplyDewarpGrid(firstCandidate, secondDewarp, cancellationToken);
+                                var secondQuality = DocumentGeometryQualityEvaluator.Analyze(secondCandidate, cancellationToken);
+                                if (DocumentGeometryQualityEvaluator.IsMeasurableImprovement(firstQuality, secondQuality)
+                                    && DocumentGeometryQualityEvaluator.IsMeasurableImprovement(baselineQuality, secondQuality))
+                                {
+                                    geometryCorrected.Dispose();
+                                    geometryCorrected = secondCandidate.Clone();
+                                    selectedQuality = secondQuality;
+                                    warningKeys.AddRange(secondDewarp.WarningKeys);
+                                }
                             }
                         }
                     }
                 }
             }
-        }
 
-        if (allowNonLinearDewarp && !baselineQuality.IsFlat)
-        {
-            using var baselineFlattened = DocumentBaselineMeshRectifier.TryApply(
-                portrait,
-                baselineQuality,
-                out var baselineFlattenedQuality,
+            if (allowNonLinearDewarp && !baselineQuality.IsFlat)
+            {
+                using var baselineFlattened = DocumentBaselineMeshRectifier.TryApply(
+                    portrait,
+                    baselineQuality,
+                    out var baselineFlattenedQuality,
+                    cancellationToken);
+                if (IsBetterGeometryCandidate(baselineQuality, selectedQuality, baselineFlattenedQuality))
+                {
+                    geometryCorrected.Dispose();
+                    geometryCorrected = baselineFlattened.Clone();
+                    selectedQuality = baselineFlattenedQuality;
+                    wasGeometryCorrected = true;
+                }
+            }
+
+            if (allowNonLinearDewarp && !baselineQuality.IsFlat)
+            {
+                using var spatiallyFlattened = DocumentGeometryQualityEvaluator.TryApplySafeSpatialLineFlatten(
+                    portrait,
+                    baselineQuality,
+                    out var spatialQuality,
+                    cancellationToken);
+                if (IsBetterGeometryCandidate(baselineQuality, selectedQuality, spatialQuality))
+                {
+                    geometryCorrected.Dispose();
+                    geometryCorrected = spatiallyFlattened.Clone();
+                    selectedQuality = spatialQuality;
+                    wasGeometryCorrected = true;
+                }
+            }
+
+            if (allowNonLinearDewarp && !baselineQuality.IsFlat)
+            {
+                using var flattened = DocumentGeometryQualityEvaluator.TryApplySafeLineFlatten(
+                    portrait,
+                    baselineQuality,
+                    out var flattenedQuality,
+                    cancellationToken);
+                if (IsBetterGeometryCandidate(baselineQuality, selectedQuality, flattenedQuality))
+                {
+                    geometryCorrected.Dispose();
+                    geometryCorrected = flattened.Clone();
+                    selectedQuality = flattenedQuality;
+                    wasGeometryCorrected = true;
+                }
+            }
+
+            using var deskewed = DocumentGeometryQualityEvaluator.TryApplySafeDeskew(
+                geometryCorrected,
+                selectedQuality,
+                out var deskewedQuality,
                 cancellationToken);
-            if (IsBetterGeometryCandidate(baselineQuality, selectedQuality, baselineFlattenedQuality))
+            if (IsSafeGeometryImprovement(baselineQuality, selectedQuality, deskewedQuality))
             {
                 geometryCorrected.Dispose();
-                geometryCorrected = baselineFlattened.Clone();
-                selectedQuality = baselineFlattenedQuality;
+                geometryCorrected = deskewed.Clone();
+                selectedQuality = deskewedQuality;
                 wasGeometryCorrected = true;
             }
-        }
 
-        if (allowNonLinearDewarp && !baselineQuality.IsFlat)
-        {
-            using var spatiallyFlattened = DocumentGeometryQualityEvaluator.TryApplySafeSpatialLineFlatten(
-                portrait,
-                baselineQuality,
-                out var spatialQuality,
-                cancellationToken);
-            if (IsBetterGeometryCandidate(baselineQuality, selectedQuality, spatialQuality))
+            if (RequiresFaithfulGeometryFallback(baselineQuality, selectedQuality))
             {
+                using var faithfulCandidate = CreateFaithfulGeometryFallback(portrait, baselineQuality, cancellationToken);
                 geometryCorrected.Dispose();
-                geometryCorrected = spatiallyFlattened.Clone();
-                selectedQuality = spatialQuality;
-                wasGeometryCorrected = true;
+                geometryCorrected = faithfulCandidate.Image.Clone();
+                selectedQuality = faithfulCandidate.Quality;
+                wasGeometryCorrected = faithfulCandidate.WasCorrected;
             }
         }
-
-        if (allowNonLinearDewarp && !baselineQuality.IsFlat)
-        {
-            using var flattened = DocumentGeometryQualityEvaluator.TryApplySafeLineFlatten(
-                portrait,
-                baselineQuality,
-                out var flattenedQuality,
-                cancellationToken);
-            if (IsBetterGeometryCandidate(baselineQuality, selectedQuality, flattenedQuality))
-            {
-                geometryCorrected.Dispose();
-                geometryCorrected = flattened.Clone();
-                selectedQuality = flattenedQuality;
-                wasGeometryCorrected = true;
-            }
-        }
-
-        using var deskewed = DocumentGeometryQualityEvaluator.TryApplySafeDeskew(
-            geometryCorrected,
-            selectedQuality,
-            out var deskewedQuality,
-            cancellationToken);
-        if (IsSafeGeometryImprovement(baselineQuality, selectedQuality, deskewedQuality))
+        catch
         {
             geometryCorrected.Dispose();
-            geometryCorrected = deskewed.Clone();
-            selectedQuality = deskewedQuality;
-            wasGeometryCorrected = true;
-        }
-
-        if (RequiresFaithfulGeometryFallback(baselineQuality, selectedQuality))
-        {
-            using var faithfulCandidate = CreateFaithfulGeometryFallback(portrait, baselineQuality, cancellationToken);
-            geometryCorrected.Dispose();
-            geometryCorrected = faithfulCandidate.Image.Clone();
-            selectedQuality = faithfulCandidate.Quality;
-            wasGeometryCorrected = faithfulCandidate.WasCorrected;
+            throw;
         }
 
         var geometryConfidence = !allowNonLinearDewarp || dewarp is null || dewarp.IsMeshSafe
