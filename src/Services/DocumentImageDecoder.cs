@@ -64,7 +64,7 @@ internal static class DocumentImageDecoder
     private static IReadOnlyList<Mat> DecodeOpenCvSingleFrame(string path, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var image = Cv2.ImRead(path, ImreadModes.Color);
+        var image = Cv2.ImDecode(File.ReadAllBytes(path), ImreadModes.Color);
         if (image.Empty())
         {
             image.Dispose();
