@@ -497,14 +497,14 @@ internal static class DocumentPageEnvelopeRectifier
         var sharpened = new Mat();
         Cv2.AddWeighted(composedRemapped, 1.02, blurred, -0.02, 0.0, sharpened);
 
-        var beforeGeometry = DocumentGeometryQualityEvaluator.Analyze(
+        var beforeGeometry = DisposeOnFailure(sharpened, () => DocumentGeometryQualityEvaluator.Analyze(
             source,
-            cancellationToken);
-        var afterGeometry = DocumentGeometryQualityEvaluator.Analyze(
+            cancellationToken));
+        var afterGeometry = DisposeOnFailure(sharpened, () => DocumentGeometryQualityEvaluator.Analyze(
             sharpened,
-            cancellationToken);
-        var beforeText = MeasureReliableTextEvidence(source, cancellationToken);
-        var afterText = MeasureReliableTextEvidence(sharpened, cancellationToken);
+            cancellationToken));
+        var beforeText = DisposeOnFailure(sharpened, () => MeasureReliableTextEvidence(source, cancellationToken));
+        var afterText = DisposeOnFailure(sharpened, () => MeasureReliableTextEvidence(sharpened, cancellationToken));
         var textEvidenceRetained = RetainsReliableTextEvidence(
             beforeText,
             afterText);
@@ -3066,6 +3066,19 @@ internal static class DocumentPageEnvelopeRectifier
     private static int MakeOdd(int value)
     {
         return value % 2 == 0 ? value + 1 : value;
+    }
+
+    private static T DisposeOnFailure<T>(Mat owned, Func<T> action)
+    {
+        try
+        {
+            return action();
+        }
+        catch
+        {
+            owned.Dispose();
+            throw;
+        }
     }
 
     // Shrinks the rectangle side by side until every border strip is
