@@ -34,7 +34,15 @@ public sealed class OnnxUvDocEngine : IDocumentDewarpEngine
         options.IntraOpNumThreads = Math.Max(1, Math.Min(4, Environment.ProcessorCount));
         // Inference runs on the CPU execution provider.
         session = new InferenceSession(Path.GetFullPath(modelPath), options);
-        ValidateModelContract(session);
+        try
+        {
+            ValidateModelContract(session);
+        }
+        catch
+        {
+            session.Dispose();
+            throw;
+        }
     }
 
     public string ModelVersion { get; }
