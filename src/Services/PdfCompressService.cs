@@ -1238,6 +1238,9 @@ public sealed class PdfCompressService : IPdfCompressService
         document.Info.Subject = string.Empty;
         document.Info.Keywords = string.Empty;
         document.Info.Creator = string.Empty;
+        document.Info.Elements.Remove("/Producer");
+        document.Info.Elements.Remove("/CreationDate");
+        document.Info.Elements.Remove("/ModDate");
     }
 
     internal readonly record struct CompressionDocumentFeatures(

@@ -1,5 +1,6 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
 
 namespace BraroFen.Tests;
 
@@ -41,6 +42,23 @@ public sealed class CompressTests
         Assert.Equal("Compress.Result.File.NoCompressibleContent", file.SummaryKey);
         Assert.Null(file.OutputPath);
         Assert.Empty(Directory.GetFiles(folder.File("out")));
+    }
+
+    [Fact]
+    public async Task RemovingMetadataAlsoDropsTheDocumentDates()
+    {
+        using var folder = new TestFolder();
+        var source = DrawPdf(folder.File("dated.pdf"), keywords: 8000, outline: false);
+        using (var document = PdfReader.Open(source, PdfDocumentOpenMode.Modify))
+        {
+            document.Info.CreationDate = new DateTime(2001, 2, 3);
+            document.Save(source);
+        }
+
+        var result = await CompressAsPageDoes(source, folder.File("out"));
+
+        using var written = PdfReader.Open(Assert.Single(result.Files).OutputPath!, PdfDocumentOpenMode.Import);
+        Assert.False(written.Info.Elements.ContainsKey("/CreationDate"));
     }
 
     /// <summary>Builds the request the way CompressPageViewModel.CreateRequest does for its default settings.</summary>
