@@ -8,6 +8,8 @@ public sealed class PdfVisualMarkPreviewService : IPdfVisualMarkPreviewService
     private readonly SemaphoreSlim renderGate = new(initialCount: 1, maxCount: 1);
     private BasePageCacheKey? cachedBasePageKey;
     private byte[]? cachedBasePageBytes;
+    private readonly object cacheSync = new();
+    private int cacheGeneration;
 
     public PdfVisualMarkPreviewService(IPdfRenderSessionFactory? renderSessionFactory = null)
     {
@@ -40,8 +42,12 @@ public sealed class PdfVisualMarkPreviewService : IPdfVisualMarkPreviewService
 
     public void Invalidate()
     {
-        cachedBasePageKey = null;
-        cachedBasePageBytes = null;
+        lock (cacheSync)
+        {
+            cachedBasePageKey = null;
+            cachedBasePageBytes = null;
+            cacheGeneration++;
+        }
     }
 
     private async Task<PdfRenderedPage> RenderCoreAsync(
@@ -116,17 +122,30 @@ public sealed class PdfVisualMarkPreviewService : IPdfVisualMarkPreviewService
             fileInfo.Length,
             fileInfo.LastWriteTimeUtc,
             pageIndex);
-        if (cachedBasePageKey == key && cachedBasePageBytes is not null)
+        int generation;
+        lock (cacheSync)
         {
-            return cachedBasePageBytes;
+            if (cachedBasePageKey == key && cachedBasePageBytes is not null)
+            {
+                return cachedBasePageBytes;
+            }
+
+            generation = cacheGeneration;
         }
 
         var bytes = await Task.Run(
                 () => CreateBasePageBytes(key.Path, pageIndex, cancellationToken),
                 cancellationToken)
             .ConfigureAwait(false);
-        cachedBasePageKey = key;
-        cachedBasePageBytes = bytes;
+        lock (cacheSync)
+        {
+            if (generation == cacheGeneration)
+            {
+                cachedBasePageKey = key;
+                cachedBasePageBytes = bytes;
+            }
+        }
+
         return bytes;
     }
 
