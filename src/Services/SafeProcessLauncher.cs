@@ -47,7 +47,8 @@ public static class SafeProcessLauncher
     {
         try
         {
-            return Process.Start(CreateShellOpenStartInfo(target)) is not null;
+            using Process? process = Process.Start(CreateShellOpenStartInfo(target));
+            return process is not null;
         }
         catch (Exception ex) when (
             ex is System.ComponentModel.Win32Exception or IOException or UnauthorizedAccessException or InvalidOperationException or NotSupportedException or ArgumentException)
