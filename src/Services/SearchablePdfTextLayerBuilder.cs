@@ -32,7 +32,7 @@ public static class SearchablePdfTextLayerBuilder
                     line.BaselineStart, line.BaselineEnd, line.SequenceIndex,
                     recognition.ImageWidth, recognition.ImageHeight, pageWidth, pageHeight))
                 .Where(run => run.Width > 0 && run.Height > 0).ToArray();
-            return AttachLogicalLineSeparators(lineRuns, logicalRows);
+            if (lineRuns.Length == logicalRows.Count) return AttachLogicalLineSeparators(lineRuns, logicalRows);
         }
         if (recognition.Symbols.Count > 0)
         {
