@@ -29,8 +29,8 @@ public static class SettingsOutputNameFormatter
             .Replace("{time}", timestamp.ToString("HHmmss", CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
 
         // Example: pattern "{name} copy" with source "Report" gives "Report copy", which has no
-        // extension, so it becomes "Report copy.pdf". A result ending in ".docx" has that
-        // extension replaced.
+        // extension, so it becomes "Report copy.pdf". A result ending in ".docx" keeps it and
+        // gets ".pdf" appended.
         return SanitizeFileName(EnsurePdfExtension(result));
     }
 
@@ -69,6 +69,6 @@ public static class SettingsOutputNameFormatter
     {
         return Path.GetExtension(fileName).Equals(".pdf", StringComparison.OrdinalIgnoreCase)
             ? fileName
-            : Path.GetFileNameWithoutExtension(fileName) + ".pdf";
+            : fileName + ".pdf";
     }
 }

@@ -30,6 +30,14 @@ public sealed class OutputAndImportTests
     }
 
     [Fact]
+    public void DefaultNamingPatternKeepsTheDotsOfTheSourceName()
+    {
+        var name = SettingsOutputNameFormatter.FormatPdfName(AppSettings.DefaultNamingPattern, "Invoice 2024.03", DateTimeOffset.Now);
+
+        Assert.Equal(AppSettings.DefaultNamingPattern.Replace("{name}", "Invoice 2024.03") + ".pdf", name);
+    }
+
+    [Fact]
     public void UncompletedJournalRemovesNewOutputAndRestoresReplacedFile()
     {
         using var folder = new TestFolder();
