@@ -102,11 +102,11 @@ public sealed partial class TesseractOcrService : IOcrService
                         }
 
                         var strictMembers = span
-                            .Where(entry => !(entry.Word.Confidence < 0.62))
+                            .Where(entry => !(entry.Word.Confidence < 0))
                             .ToArray();
                         var spanMeanConfidence = strictMembers.Length > 0
-                            ? strictMembers.Max(entry => entry.Word.Confidence)
-                            : span.Max(entry => entry.Word.Confidence);
+                            ? strictMembers.Average(entry => entry.Word.Confidence)
+                            : span.Average(entry => entry.Word.Confidence);
 
                         // Require the source token to be a local confidence outlier.
                         // Consensus numbers and serial numbers that both engines read
