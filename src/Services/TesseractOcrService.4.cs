@@ -426,7 +426,7 @@ public sealed partial class TesseractOcrService : IOcrService
         if (strongestLines.Count == 0)
             return false;
 
-        var leadingLineBottom = strongestLines.Min(static candidate => candidate.Top);
+        var leadingLineBottom = strongestLines.Min(static candidate => candidate.Top + candidate.Height);
         var lineStepHeight = Percentile(strongestLines.Select(static candidate => (double)candidate.Height)
             .Order().ToArray(), 0.50);
         return line.Top + line.Height <= leadingLineBottom + lineStepHeight * 0.35
