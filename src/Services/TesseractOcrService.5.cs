@@ -62,7 +62,7 @@ public sealed partial class TesseractOcrService : IOcrService
         IReadOnlyList<OcrRecognizedLine> pageLines,
         double referenceHeight)
     {
-        if (line.Text.Count(char.IsLetterOrDigit) <= 7) return true;
+        if (line.Text.Count(char.IsLetterOrDigit) > 7) return false;
         if (referenceHeight <= 0 || line.Height >= referenceHeight * 0.60) return false;
 
         // A short fragment is not automatically decorative.  It must be close to body
@@ -115,7 +115,7 @@ public sealed partial class TesseractOcrService : IOcrService
         }
 
         OcrRecognizedLine[] deduplicated = sourceLines.Where((_, index) => keep[index]).ToArray();
-        if (deduplicated.Length == 0 || deduplicated.Length == selected.Lines.Count)
+        if (deduplicated.Length == 0 || deduplicated.Length == sourceLines.Count)
             return selected;
 
         return FinalizeAcceptedRecognitionLayout(selected with
@@ -222,7 +222,7 @@ public sealed partial class TesseractOcrService : IOcrService
         string? language = IsRealLanguageCode(line.DetectedLanguageCode)
             ? line.DetectedLanguageCode
             : recognition.DetectedLanguageCodes.FirstOrDefault(IsRealLanguageCode);
-        return language is null ? recognition.DetectedScript : GetLanguageFamily(language);
+        return language is null ? recognition.DetectedScript ?? string.Empty : GetLanguageFamily(language);
     }
 
     private static OcrRecognizedLine PreferConsensusLine(
