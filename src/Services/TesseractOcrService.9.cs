@@ -406,10 +406,11 @@ public sealed partial class TesseractOcrService : IOcrService
 
         // Very short numeric/date lines are useful once Tesseract has placed
         // them in the language model for their own row. They are still gated
-        // by line confidence and language affinity before they can replace or
-        // supplement a primary measurement.
+        // by line confidence and, when they contain letters, language affinity
+        // before they can replace or supplement a primary measurement.
         return textLength <= 4
-            ? confidence >= 0.42 && script >= 0.78
+            ? confidence >= 0.42 &&
+              (script >= 0.78 || !region.Line.Text.EnumerateRunes().Any(Rune.IsLetter))
             : confidence >= 0.52 && script >= 0.70;
     }
 
