@@ -160,7 +160,14 @@ public sealed class WindowsPdfRenderService : IPdfRenderService
     {
         var normalizedPath = NormalizePath(documentPath);
         var documentSource = documentCancellation.GetOrAdd(normalizedPath, _ => new CancellationTokenSource());
-        return CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, documentSource.Token);
+        try
+        {
+            return CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, documentSource.Token);
+        }
+        catch (ObjectDisposedException)
+        {
+            throw new OperationCanceledException("Document rendering was cancelled.", cancellationToken);
+        }
     }
 
     private async ValueTask LogRenderFailureAsync(
