@@ -334,9 +334,10 @@ public sealed partial class AboutPageViewModel : BaseViewModel
             await settingsService.SaveAsync(settingsService.Current).ConfigureAwait(true);
 
             // A failed check, or a successful one without a manifest, leaves the previously shown
-            // release fields untouched and changes only the status text.
+            // release fields untouched and changes only the status text and the last-check time.
             if (!result.IsSuccess || result.Manifest is null)
             {
+                OnPropertyChanged(nameof(LastUpdateCheckText));
                 UpdateStatusText = localizationService.GetString("About.Update.Status.Unavailable");
                 return;
             }
@@ -410,6 +411,7 @@ public sealed partial class AboutPageViewModel : BaseViewModel
         OnPropertyChanged(nameof(ProductNameLabel));
         OnPropertyChanged(nameof(VersionLabel));
         OnPropertyChanged(nameof(DescriptionLabel));
+        OnPropertyChanged(nameof(DescriptionText));
         OnPropertyChanged(nameof(SemVerTitle));
         OnPropertyChanged(nameof(SemVerDescription));
         OnPropertyChanged(nameof(PrivacyTitle));
