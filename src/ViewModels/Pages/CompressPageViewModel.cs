@@ -57,7 +57,7 @@ namespace BraroFen.ViewModels.Pages
             if (mode == PdfCompressionMode.TargetSize && targetSizeBytes is > 0)
             {
                 var targetSize = targetSizeBytes.Value;
-                var lower = Math.Max(1, (long)Math.Round(targetSize * 0.95));
+                var lower = Math.Clamp((long)Math.Round(targetSize * 0.95), 1, totalBytes);
                 var upper = Math.Min(totalBytes, targetSize);
                 return new CompressionSizeEstimate(lower, Math.Max(lower, upper));
             }
