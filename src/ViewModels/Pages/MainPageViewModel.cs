@@ -288,6 +288,7 @@ public sealed partial class PdfPreviewDocumentViewModel : BaseViewModel
         }
         this.Pages.Clear();
         this.PreviewImage = null;
+        this.State = PdfPreviewDocumentState.Waiting;
         this.renderService.ClearDocument(this.DocumentPath);
     }
 
@@ -299,10 +300,10 @@ public sealed partial class PdfPreviewDocumentViewModel : BaseViewModel
 
         this.SelectedPage = page;
         this.PreviewState = PdfThumbnailState.Loading;
+        var context = this.EnsureActiveRenderingContext();
 
         try
         {
-            var context = this.EnsureActiveRenderingContext();
             this.renderSession ??= await this.renderSessionFactory.OpenAsync(this.DocumentPath, context.Token).ConfigureAwait(true);
             var renderedPage = await this.renderSession.RenderPageToFitAsync(page.PageIndex, PdfRenderSize.Preview, context.Token);
             // A preview finished for an older generation is dropped, so it cannot replace the
@@ -314,10 +315,12 @@ public sealed partial class PdfPreviewDocumentViewModel : BaseViewModel
         catch (OperationCanceledException)
         {
             // A cancelled render keeps the previous image and only clears the state.
+            if (!this.IsCurrentRendering(context.Generation)) return;
             this.PreviewState = PdfThumbnailState.NotLoaded;
         }
         catch
         {
+            if (!this.IsCurrentRendering(context.Generation)) return;
             this.PreviewImage = null;
             this.PreviewState = PdfThumbnailState.Failed;
         }
