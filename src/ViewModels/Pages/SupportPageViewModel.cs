@@ -228,10 +228,9 @@ public sealed partial class SupportPageViewModel : BaseViewModel
         OnPropertyChanged(nameof(SupportersTitle));
         OnPropertyChanged(nameof(SupportersDescription));
 
-        if (!HasSupporters)
-        {
-            supporterStatusText = localizationService.GetString("Support.Supporters.Empty");
-        }
+        supporterStatusText = HasSupporters
+            ? localizationService.Format("Support.Supporters.Loaded", Supporters.Count)
+            : localizationService.GetString("Support.Supporters.Empty");
 
         OnPropertyChanged(nameof(SupportersStatusText));
         OnPropertyChanged(nameof(HasSupporters));
