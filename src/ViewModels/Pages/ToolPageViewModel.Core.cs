@@ -40,7 +40,7 @@ internal static class TargetSizeOptionsFactory
                     : preserveTextWhenPossible ? 0.40 : 0.33;
 
         long estimatedFloorBytes = analyzedMinimumBytes is > 0
-            ? Math.Clamp(analyzedMinimumBytes.Value, 1, totalBytes)
+            ? Math.Clamp(analyzedMinimumBytes.Value, 1, totalBytes - 1)
             : (long)Math.Ceiling(
                 totalBytes * estimatedScannedFloorFraction * metadataRemovalFactor);
         long estimatedCeilingBytes = analyzedMaximumBytes is > 0
