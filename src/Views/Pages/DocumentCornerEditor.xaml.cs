@@ -30,7 +30,11 @@ namespace BraroFen.Views.Pages
         {
             InitializeComponent();
 
-            Loaded += (_, _) => UpdateVisuals();
+            Loaded += (_, _) =>
+            {
+                SubscribeToPage(DataContext as DocumentCorrectionPageItemViewModel);
+                UpdateVisuals();
+            };
             Unloaded += (_, _) => SubscribeToPage(null);
         }
 
