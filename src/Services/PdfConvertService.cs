@@ -425,7 +425,7 @@ public sealed class PdfConvertService : IPdfConvertService
         var extension = Path.GetExtension(path);
         var isJpeg = extension.Equals(".jpg", StringComparison.OrdinalIgnoreCase) ||
             extension.Equals(".jpeg", StringComparison.OrdinalIgnoreCase);
-        var image = Cv2.ImRead(path, isJpeg ? ImreadModes.Color : ImreadModes.Unchanged);
+        var image = Cv2.ImDecode(File.ReadAllBytes(path), isJpeg ? ImreadModes.Color : ImreadModes.Unchanged);
         if (image.Empty())
         {
             image.Dispose();

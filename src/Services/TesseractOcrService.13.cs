@@ -265,8 +265,8 @@ public sealed partial class TesseractOcrService : IOcrService
             wasReduced = false;
             cancellationToken.ThrowIfCancellationRequested();
 
-            using var source = Cv2.ImRead(
-                primaryCandidate.ImagePath,
+            using var source = Cv2.ImDecode(
+                File.ReadAllBytes(primaryCandidate.ImagePath),
                 ImreadModes.Grayscale);
             if (source.Empty())
             {

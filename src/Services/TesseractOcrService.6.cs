@@ -407,7 +407,7 @@ public sealed partial class TesseractOcrService : IOcrService
             return null;
         }
 
-        using Mat source = Cv2.ImRead(sourceCandidate.ImagePath, ImreadModes.Grayscale);
+        using Mat source = Cv2.ImDecode(File.ReadAllBytes(sourceCandidate.ImagePath), ImreadModes.Grayscale);
         if (source.Empty())
         {
             return null;
