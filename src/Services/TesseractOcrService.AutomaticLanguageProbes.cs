@@ -90,7 +90,7 @@ public sealed partial class TesseractOcrService : IOcrService
             }
 
             var bestProfileScore = rankedProfiles[0].ImmutableScore;
-            var secondProfileScore = rankedProfiles[2].ImmutableScore;
+            var thirdProfileScore = rankedProfiles[2].ImmutableScore;
             bool latinTextEvidence = representativeProbe.RepresentativeCode.Equals(
                                          "eng",
                                          StringComparison.OrdinalIgnoreCase)
@@ -101,7 +101,7 @@ public sealed partial class TesseractOcrService : IOcrService
             // A clear profile win on upright text without non-ASCII letters keeps
             // the cheaper two-way choice; everything else is measured.
             if (!(bestProfileScore < 0.10 ||
-                  bestProfileScore - secondProfileScore < 0.025 ||
+                  bestProfileScore - thirdProfileScore < 0.025 ||
                   latinTextEvidence ||
                   primaryCandidate.RotationDegrees != 0))
             {
