@@ -497,14 +497,27 @@ internal static class DocumentPageEnvelopeRectifier
         var sharpened = new Mat();
         Cv2.AddWeighted(composedRemapped, 1.02, blurred, -0.02, 0.0, sharpened);
 
-        var beforeGeometry = DisposeOnFailure(sharpened, () => DocumentGeometryQualityEvaluator.Analyze(
-            source,
-            cancellationToken));
-        var afterGeometry = DisposeOnFailure(sharpened, () => DocumentGeometryQualityEvaluator.Analyze(
-            sharpened,
-            cancellationToken));
-        var beforeText = DisposeOnFailure(sharpened, () => MeasureReliableTextEvidence(source, cancellationToken));
-        var afterText = DisposeOnFailure(sharpened, () => MeasureReliableTextEvidence(sharpened, cancellationToken));
+        DocumentGeometryQuality beforeGeometry;
+        DocumentGeometryQuality afterGeometry;
+        ReliableTextEvidence beforeText;
+        ReliableTextEvidence afterText;
+        try
+        {
+            beforeGeometry = DocumentGeometryQualityEvaluator.Analyze(
+                source,
+                cancellationToken);
+            afterGeometry = DocumentGeometryQualityEvaluator.Analyze(
+                sharpened,
+                cancellationToken);
+            beforeText = MeasureReliableTextEvidence(source, cancellationToken);
+            afterText = MeasureReliableTextEvidence(sharpened, cancellationToken);
+        }
+        catch
+        {
+            sharpened.Dispose();
+            throw;
+        }
+
         var textEvidenceRetained = RetainsReliableTextEvidence(
             beforeText,
             afterText);
@@ -3066,19 +3079,6 @@ internal static class DocumentPageEnvelopeRectifier
     private static int MakeOdd(int value)
     {
         return value % 2 == 0 ? value + 1 : value;
-    }
-
-    private static T DisposeOnFailure<T>(Mat owned, Func<T> action)
-    {
-        try
-        {
-            return action();
-        }
-        catch
-        {
-            owned.Dispose();
-            throw;
-        }
     }
 
     // Shrinks the rectangle side by side until every border strip is
