@@ -31,10 +31,7 @@ public sealed class PageRangeSpec
         {
             var end = Math.Min(segment.ResolveEndPage(pageCount), pageCount);
             for (var page = segment.StartPage; page <= end; page++)
-            {
-                if (page <= pageCount)
-                    pages.Add(page);
-            }
+                pages.Add(page);
         }
 
         return pages.ToArray();
