@@ -69,4 +69,13 @@ public sealed class UpdateAndSupportTests
         Assert.Equal(["Ada", "Grace"], fromCache);
         Assert.Empty(withoutCache);
     }
+
+    [Fact]
+    public void PrivateInfoSanitizerRemovesWholeUserPathsAnywhereInTheText()
+    {
+        var clean = BraroFen.Core.Security.PrivateInfoSanitizer.RemovePrivateInfo(
+            "Failed to open /home/alice/Documents/tax.pdf\nsaved to /Users/bob/out.pdf");
+
+        Assert.Equal("Failed to open [removed]\nsaved to [removed]", clean);
+    }
 }

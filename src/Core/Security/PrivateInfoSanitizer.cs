@@ -33,7 +33,7 @@ public static partial class PrivateInfoSanitizer
     [GeneratedRegex(@"\b[A-Za-z]:\\(?:[^\t\r\n<>|?*:]+\\)*[^\t\r\n\\<>|?*:]+\.[A-Za-z0-9]{1,8}")]
     private static partial Regex WindowsPathRegex();
 
-    [GeneratedRegex(@"^/(?:Users|home|var|tmp|opt|mnt|media|Volumes)/", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?<!\w)/(?:Users|home|var|tmp|opt|mnt|media|Volumes)/[^\s\]}>\""'`]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex UnixUserPathRegex();
 
     [GeneratedRegex(@"(?i)\b(?:current|user|owner)?-?password\b\s+[^.;,\t]+")]
