@@ -101,6 +101,20 @@ public sealed class PageToolsTests
         Assert.Equal("Organize.Validation.InvalidPagePlan", result.ValidationMessageKey);
     }
 
+    [Fact]
+    public async Task OrganizePageShowsWhyTheOpenedFileWasRefused()
+    {
+        using var folder = new TestFolder();
+        var damaged = folder.File("damaged.pdf");
+        File.WriteAllText(damaged, "%PDF-1.7 cut short");
+        var english = new JsonLocalizationService(localizationDirectory: Path.Combine(AppContext.BaseDirectory, "Localization"));
+        var page = new BraroFen.ViewModels.Pages.OrganizePageViewModel(english, new NoDialogs(), renderService: new NoRendering());
+
+        await page.OpenPdfPathForTestingAsync(damaged);
+
+        Assert.Equal(english.GetString("Validation.Pdf.Corrupt"), page.ValidationMessage);
+    }
+
     private static string MakePdf(string path, params double[] widths)
     {
         using var document = new PdfDocument();
@@ -119,5 +133,23 @@ public sealed class PageToolsTests
     {
         using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         return string.Join(" ", document.Pages.Cast<PdfPage>().Select(page => page.MediaBox.Width.ToString("0")));
+    }
+
+    /// <summary>The page renders through Windows.Data.Pdf, which is not here; opening a file renders nothing.</summary>
+    private sealed class NoRendering : IPdfRenderService
+    {
+        public Task<PdfRenderDocumentInfo?> LoadDocumentInfoAsync(string documentPath, CancellationToken cancellationToken = default) => Task.FromResult<PdfRenderDocumentInfo?>(null);
+
+        public Task<PdfRenderedPage?> RenderThumbnailAsync(string documentPath, int pageIndex, PdfRenderSize requestedSize, CancellationToken cancellationToken = default) => Task.FromResult<PdfRenderedPage?>(null);
+
+        public Task<PdfRenderedPage?> RenderPreviewAsync(string documentPath, int pageIndex, PdfRenderSize requestedSize, CancellationToken cancellationToken = default) => Task.FromResult<PdfRenderedPage?>(null);
+
+        public void CancelDocumentRendering(string documentPath) { }
+
+        public void CancelAllRendering() { }
+
+        public void ClearDocument(string documentPath) { }
+
+        public PdfRenderCacheStats GetCacheStats() => new(0, 0, 0, 0);
     }
 }

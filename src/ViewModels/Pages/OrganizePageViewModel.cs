@@ -464,9 +464,9 @@ public sealed partial class OrganizePageViewModel : ToolPageViewModel, IImported
         var file = await validationService.ValidateAsync(path);
         if (!file.IsValid || file.PageCount is null)
         {
-            ValidationMessage = localizationService.GetString(file.ValidationMessageKey);
             OrganizeStatus = localizationService.GetString("Organize.Status.Failed");
             RefreshOrganizeState();
+            ValidationMessage = localizationService.GetString(file.ValidationMessageKey);
             return;
         }
 
